@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using ALMERO.Arayuz;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Veri;
 
 namespace RandimanPro;
 

@@ -280,9 +280,9 @@ public static class OdemeMerkeziSayfasi
 		// by validity start.
 		if (fiyatId == 0 && fiyatlar.Count > 0) fiyatId = fiyatlar[0].Id;
 
-		var urunSec = Secim("Ürün", urunler, secUrunId == 0 ? null : secUrunId.ToString(Inv), "Ürün", false, null, null);
+		var urunSec = Secim("Ürün", urunler, secUrunId == 0 ? null : secUrunId.ToString(Inv), "Ürün");
 		var fiyatSec = Secim("Alım fiyatı", fiyatlar.Select(f => new SecimOgesi(f.Id.ToString(Inv),
-			FiyatAdi(app, f) + " — " + Tr.ParaBicim(f["baz_fiyat_ton"]) + "/t")), fiyatId == 0 ? null : fiyatId.ToString(Inv), "Alım fiyatı seçin", false, null, null);
+			FiyatAdi(app, f) + " — " + Tr.ParaBicim(f["baz_fiyat_ton"]) + "/t")), fiyatId == 0 ? null : fiyatId.ToString(Inv), "Alım fiyatı seçin");
 		urunSec.Width = 300; fiyatSec.Width = 460;
 		// Changing the product drops the chosen price, since price ids belong to one product.
 		urunSec.Degisti += (_, _) => { b.Parametreler["urun"] = urunSec.SeciliDeger; b.Parametreler.Remove("fiyat"); b.Yenile(); };
@@ -394,7 +394,7 @@ public static class OdemeMerkeziSayfasi
 				if (KayitIslemleri.Dene(app, () => n = HakedisHazirla(app, cariler, bas, bit)))
 				{
 					app.Bildir("basari", $"{n} çiftçi için taslak hakediş hazırlandı. Yönetici onayından sonra e-Müstahsil ve EFT listesine düşer.");
-					KayitIslemleri.Duyur("mustahsil_makbuz"); KayitIslemleri.Duyur("kabul"); Gezgin.Liste("mustahsil_makbuz", new { asama = "taslak" });
+					KayitIslemleri.Duyur("mustahsil_makbuz"); KayitIslemleri.Duyur("kabul"); Gezgin.Liste("mustahsil_makbuz", new { durum = "taslak" });
 				}
 				else b.Yenile();
 			});

@@ -231,6 +231,6 @@ public static class PacalHesapSayfasi
             });
         }
         return Ui.Tablo(new[] { new TabloSutunu("Paçal"), new TabloSutunu("Hedef ürün", false, "2*"), new TabloSutunu("Tahmini protein", true), new TabloSutunu("Mamul protein", true), new TabloSutunu("Sapma"), new TabloSutunu("FN tahmin / mamul"), new TabloSutunu("Randıman", true) },
-            satirlar, null, i => Gezgin.Ac("pacal", paclar[i].Id), bos: "Uygulanmış paçal yok.");
+            satirlar, null, i => Gezgin.Ac("pacal", paclar[i].Id), bosMetin: "Uygulanmış paçal yok.");
     }
 }

@@ -143,8 +143,8 @@ public sealed class RandimanProSektoru : ArayuzSektoru
         d.KaydetSonra("tesis_takip", (k, eski, app, kalemler) => Rp.TesisSonra(k, app));
 
         // === 6. Panolar, raporlar ve belgeler ===
-        d.PanoOzel(5, RpArayuz.PanoSilolar);
-        d.PanoOzel(7, RpArayuz.PanoRandiman);
+        d.PanoOzel(5, app => RpArayuz.PanoSilolar(app));
+        d.PanoOzel(7, app => RpArayuz.PanoRandiman(app));
         d.Rapor("koy-kalite", RpRaporlar.KoyKalite);
         d.Rapor("lot-izlenebilirlik", RpRaporlar.LotIzleme);
 
@@ -173,7 +173,7 @@ public sealed class RandimanProSektoru : ArayuzSektoru
         // With neither S-01 nor any grain silo present, this scenario is skipped.
         if (silo is not null)
             yield return new EkranSenaryosu("sayfa-silo-panosu-sayim", "s:silo-panosu",
-                new { id = silo.Id, sayim = "6.5" });
+                new { silo = silo.Id, bosluk = "6.5" });
 
         // 2) Paçal hesap önerisi: UN550-50 için S-01, S-02, S-03 siloları ve 300 ton hedef;
         //    silo kimlikleri değişmez kültürle metne çevrilir.
@@ -186,13 +186,13 @@ public sealed class RandimanProSektoru : ArayuzSektoru
         // still produces it.
         if (un is not null && siloIdleri.Count > 0)
             yield return new EkranSenaryosu("sayfa-pacal-hesap-oneri", "s:pacal-hesap",
-                new { urun_id = un.Id, hedef_kg = "300000", silolar = string.Join(",", siloIdleri) });
+                new { urun = un.Id, toplam = "300000", silo = string.Join(",", siloIdleri) });
 
         // 3) Ödeme merkezi: fiyat, hakediş ve e-müstahsil sekmeleri.
         var bugday = app.Listele("urun", new() { ["kod"] = "BGD-DRM" }, limit: 1).FirstOrDefault();
         if (bugday is not null)
             yield return new EkranSenaryosu("sayfa-odeme-merkezi-fiyat", "s:odeme-merkezi",
-                new { sekme = "fiyat", urun_id = bugday.Id });
+                new { sekme = "fiyat", urun = bugday.Id });
         // The settlement and e-producer tabs need no record, so they are always produced, even on
         // an empty database.
         yield return new EkranSenaryosu("sayfa-odeme-merkezi-hakedis", "s:odeme-merkezi",
@@ -209,7 +209,7 @@ public sealed class RandimanProSektoru : ArayuzSektoru
         // Without any shipped lot the query returns nothing and the report scenario is left out.
         if (!string.IsNullOrEmpty(lot))
             yield return new EkranSenaryosu("rapor-lot-izlenebilirlik-lot", "r:lot-izlenebilirlik",
-                new { lot_no = lot });
+                new { lot = lot });
 
         // 5) Kantarda bekleyen en eski kabul.
         var kuyruk = app.Listele("kabul", new() { ["durum"] = "kantarda" }, sira: "tarih_saat ASC", limit: 1).FirstOrDefault();

@@ -2372,8 +2372,8 @@ public static class Rp
         public Kayit? Pacal { get; init; }
         public decimal IleriToplam { get; set; }
         public Kayit Kalem { get; init; } = new();
-        public List<(Kayit, Kayit)> Geri { get; } = new();
-        public List<(Kayit, Kayit)> Ileri { get; } = new();
+        public List<(Kayit silo, Kayit kabul)> Geri { get; } = new();
+        public List<(Kayit sevkiyat, Kayit musteri)> Ileri { get; } = new();
     }
 
     public sealed record HakedisOnizleme(decimal Brut, decimal Stopaj, decimal Bagkur, decimal Borsa, decimal Avans, decimal Net, decimal OdenecekKg);

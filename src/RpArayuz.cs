@@ -201,7 +201,7 @@ public static class RpArayuz
             // The id is copied into a local so each click handler captures its own silo and not
             // the loop variable.
             var id = s.Id;
-            tupler.Children.Add(SiloTupu(s, () => Gezgin.Sayfa("silo-panosu", new { id }), kucuk: true));
+            tupler.Children.Add(SiloTupu(s, () => Gezgin.Sayfa("silo-panosu", new { silo = id }), kucuk: true));
         }
         var gunluk = Rp.Ayar(app, "gunluk_ogutme_ton", 250m);
         // This converts kg to tonnes and divides by daily tonnes. Example: 2,000,000 kg at 250
@@ -219,7 +219,7 @@ public static class RpArayuz
     public static UIElement PanoRandiman(Uygulama app)
     {
         // Batches still in progress are left out, and the six most recently finished are taken.
-        var partiler = app.Listele("uretim_partisi", new Kosul { ["durum !="] = "devam" }, "bitis DESC", fetch: 6);
+        var partiler = app.Listele("uretim_partisi", new Kosul { ["durum !="] = "devam" }, "bitis DESC", limit: 6);
         var satirlar = new List<object[]>();
         foreach (var p in partiler)
         {
@@ -305,7 +305,7 @@ public static class RpArayuz
             ? Tr.SayiKisa(d, 2) + " " + Rp.AnalizBirimi(p) : (object)"—"))).ToArray();
         // In card mode all stats sit on one row, while the section layout wraps them two per row.
         var yigin = Dikey(12, Izgara(oge, kartli ? oge.Count : 2, 10), TanimListesi(kaliteTanim));
-        var hareketler = app.Listele("stok_hareket", new Kosul { ["silo_id"] = s.Id }, "tarih_saat DESC, id DESC", fetch: 8);
+        var hareketler = app.Listele("stok_hareket", new Kosul { ["silo_id"] = s.Id }, "tarih_saat DESC, id DESC", limit: 8);
         var sonHareketler = hareketler.Select(h => new object[]
         {
             Tr.TarihSaatBicim(h["tarih_saat"]),
@@ -322,7 +322,7 @@ public static class RpArayuz
             dolgu: !kartli);
         var id = s.Id;
         var panoDugmesi = Ui.Buton("Silo panosunda aç", "hayalet", "izgara", () => Gezgin.Sayfa("silo-panosu",
-            new { id }));
+            new { silo = id }));
         // Card mode links to the stock ledger filtered by this silo. Section mode links to the
         // silo board.
         if (kartli)

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
-using ALMERO.Belge;
-using ALMERO.Veri;
+using CY.Belge;
+using CY.Veri;
 using static RandimanPro.Rp;
 
 namespace RandimanPro;

@@ -53,7 +53,7 @@ public static class RpRaporlar
             new TabloSutunu("Araç", true), new TabloSutunu("Ton", true),
             new TabloSutunu("Protein", true), new TabloSutunu("HL", true), new TabloSutunu("Nem", true), new TabloSutunu("Süne", true), new TabloSutunu("Gluten", true),
             new TabloSutunu("Geçen sezon protein / ton", true)
-        }, tr, emptyMessage: "Bu sezonda tamamlanmış kabul yok.");
+        }, tr, bosMetin: "Bu sezonda tamamlanmış kabul yok.");
 
         return Ui.Dikey(16,
             Ui.Kart(Ui.Yatay(10, yilSec, kosFiltre)),
@@ -103,13 +103,13 @@ public static class RpRaporlar
             ("Üretim partisi", parti != null
                 ? (object)Ui.Yatay(6, Ui.Baglanti(parti.Metin("parti_no"),
                         alTiklandi: () => Gezgin.Ac("uretim_partisi", parti.Id)),
-                    Ui.Yazi("· " + Tr.TarihSaatBicim(parti["bitis"]) + " ·", muted: true, boyut: 13),
+                    Ui.Yazi("· " + Tr.TarihSaatBicim(parti["bitis"]) + " ·", gri: true, boyut: 13),
                     Ui.SecimRozeti(app, "uretim_partisi", "durum", parti["durum"]))
                 : (object)Ui.Yazi("—", italik: true)),
             ("Paçal", pacal != null
                 ? (object)Ui.Yatay(6, Ui.Baglanti((pacal.Metin("no") + " " + pacal.Metin("ad")).Trim(),
                         alTiklandi: () => Gezgin.Ac("pacal", pacal.Id)),
-                    Ui.Yazi("· uygulama " + Tr.TarihSaatBicim(pacal["uygulama_zamani"]), muted: true, boyut: 13))
+                    Ui.Yazi("· uygulama " + Tr.TarihSaatBicim(pacal["uygulama_zamani"]), gri: true, boyut: 13))
                 : (object)Ui.Yazi("—", italik: true)),
             ("Mamul analizi", (object)(parti == null ? "—" :
                 "Nem " + Tr.SayiKisa(parti.Ondalik("mamul_nem"), 2) +
@@ -137,7 +137,7 @@ public static class RpRaporlar
             new TabloSutunu("Silo", false), new TabloSutunu("Kabul", false), new TabloSutunu("Tarih", false),
             new TabloSutunu("Teslim eden", false, "2*", 140), new TabloSutunu("İlçe / köy", false, "*", 110),
             new TabloSutunu("Kg", true), new TabloSutunu("Analiz", false)
-        }, geri, emptyMessage: "Paçal bağlantısı yok ya da silo kaynağı bulunamadı."), 900),
+        }, geri, bosMetin: "Paçal bağlantısı yok ya da silo kaynağı bulunamadı."), 900),
             "Geriye doğru: silolar, kabuller, çiftçiler ve köyler"));
 
         List<object[]> ileri = s.Ileri.Select(x =>
@@ -172,7 +172,7 @@ public static class RpRaporlar
             new TabloSutunu("Müşteri", false, "2*", 150), new TabloSutunu("Telefon", false),
             new TabloSutunu("İlçe / il", false, "*", 110), new TabloSutunu("Çuval", true), new TabloSutunu("Kg", true)
         }, ileri, new object[] { null, null, null, null, null, Ui.Kalin("Toplam"), Ui.Kalin(Tr.SayiBicim(s.IleriToplam, 0)) },
-        emptyMessage: "Bu lottan sevkiyat yok."), 900),
+        bosMetin: "Bu lottan sevkiyat yok."), 900),
             "İleriye doğru: geri çağırma listesi", ileri.Count > 0 ? geriExcel : null));
         sayfa.Children.Add(Ui.Ipucu("Geri yön: paçal uygulandığı anda silolarda bulunan mal, silonun en son " +
             "boşaldığı andan sonraki kabullerden ve (transferle gelmişse) kaynak silodan " +
