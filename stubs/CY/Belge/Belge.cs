@@ -1,5 +1,4 @@
-// ---- Belge.cs ----
-// Throwaway skeleton of the CY.Belge surface (no WPF types allowed here).
+// Stand-in for the missing CY platform (CY.Belge): only the members RandimanPro calls.
 #nullable enable
 using System;
 using System.Collections.Generic;
@@ -17,7 +16,7 @@ namespace CY.Belge
 
     public static class BelgeBicim
     {
-        public static string Kacis(string metin) => throw null!;
+        public static string Kacis(string metin) => throw new NotImplementedException();
     }
 
     public class BelgeYazici
