@@ -6,12 +6,32 @@ namespace CY.Veri;
 /// <summary>Tohumlanmış rastgele demo verisi: aynı tohum aynı veriyi üretir.</summary>
 public static class Demo
 {
-    private static Random rnd = new(1);
+    private static Uretec rnd = new(1);
+
+    /// <summary>SplitMix64 üreteci: tohumdan belirlenen, platformdan bağımsız dizi.</summary>
+    private sealed class Uretec
+    {
+        private ulong durum;
+        public Uretec(int tohum) { durum = (ulong)tohum; }
+
+        private ulong Sonraki()
+        {
+            var z = durum += 0x9E3779B97F4A7C15UL;
+            z = (z ^ (z >> 30)) * 0xBF58476D1CE4E5B9UL;
+            z = (z ^ (z >> 27)) * 0x94D049BB133111EBUL;
+            return z ^ (z >> 31);
+        }
+
+        public double NextDouble() => (Sonraki() >> 11) * (1.0 / (1UL << 53));
+        public int Next(int ust) => (int)(NextDouble() * ust);
+        public int Next(int alt, int ust) => alt + Next(ust - alt);
+        public long NextInt64(long alt, long ust) => alt + (long)(NextDouble() * (ust - alt));
+    }
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     private static readonly string[] Adlar = { "Ahmet", "Mehmet", "Mustafa", "Ali", "Hüseyin", "Hasan", "İbrahim", "Osman", "Yusuf", "Ayşe", "Fatma", "Emine", "Hatice", "Zeynep" };
     private static readonly string[] Soyadlar = { "Yılmaz", "Kaya", "Demir", "Şahin", "Çelik", "Yıldız", "Öztürk", "Aydın", "Arslan", "Doğan", "Kılıç", "Aslan", "Koç", "Kurt" };
 
-    public static void Tohum(int tohum) => rnd = new Random(tohum);
+    public static void Tohum(int tohum) => rnd = new Uretec(tohum);
 
     /// <summary>min ile max arasında (ikisi dahil) tam sayı.</summary>
     public static long Sayi(long min, long max) => rnd.NextInt64(min, max + 1);
