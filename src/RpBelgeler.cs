@@ -181,7 +181,7 @@ public static class RpBelgeler
         // Advance offsets and other deductions are listed only when positive, so zero values do
         // not add empty lines.
         if (m.Ondalik("avans_mahsup") > 0m) ozet.Add(("Avans mahsubu", "− " + Tr.ParaBicim(m["avans_mahsup"], "₺")));
-        if (m.Ondalik("diger_kesinti") > 0m) ozet.Add(("Diğer: " + m.Metin("diger_kesinti_aciklama"), "− " + Tr.ParaBicim(m["diger_kesinti"], "₺")));
+        if (m.Ondalik("diger_kesinti") > 0m) ozet.Add(("Diğer: " + K(m.Metin("diger_kesinti_aciklama")), "− " + Tr.ParaBicim(m["diger_kesinti"], "₺")));
         ozet.Add(("Net ödenecek", Tr.ParaBicim(m["net_odenecek"], "₺")));
         b.Toplamlar(ozet);
         b.Not("Yalnız " + Tr.Yaziyla(m["net_odenecek"]) + ".");
