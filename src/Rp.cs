@@ -1552,10 +1552,11 @@ public static class Rp
                         if (!sonuc.Contains(kabulId)) sonuc.Add(kabulId);
                 }
             }
-            else if (bakiye <= 0.1m)
+            else if (bakiye <= 0.1m && string.CompareOrdinal(h.Metin("tarih_saat"), zaman) < 0)
             {
                 // Bakiye 0,1 kg'a kadar düştüğünde silo boşalmış sayılır. O ana kadarki kabuller
-                // artık silodaki malın kaynağı değildir.
+                // artık silodaki malın kaynağı değildir. İzlenen anın kendi çıkışı (paçal tüketimi,
+                // transfer çıkışı) siloyu boşaltsa da kaynaklar korunur.
                 sonuc.Clear();
                 bakiye = 0;
             }

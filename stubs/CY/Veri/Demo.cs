@@ -6,7 +6,9 @@ namespace CY.Veri;
 /// <summary>Tohumlanmış rastgele demo verisi: aynı tohum aynı veriyi üretir.</summary>
 public static class Demo
 {
-    private static Uretec rnd = new(1);
+    // Her iş parçacığının kendi dizisi: aynı anda yüklenen iki demo birbirinin sayılarını çekmez.
+    [ThreadStatic] private static Uretec? uretec;
+    private static Uretec rnd => uretec ??= new Uretec(1);
 
     /// <summary>SplitMix64 üreteci: tohumdan belirlenen, platformdan bağımsız dizi.</summary>
     private sealed class Uretec
@@ -31,7 +33,7 @@ public static class Demo
     private static readonly string[] Adlar = { "Ahmet", "Mehmet", "Mustafa", "Ali", "Hüseyin", "Hasan", "İbrahim", "Osman", "Yusuf", "Ayşe", "Fatma", "Emine", "Hatice", "Zeynep" };
     private static readonly string[] Soyadlar = { "Yılmaz", "Kaya", "Demir", "Şahin", "Çelik", "Yıldız", "Öztürk", "Aydın", "Arslan", "Doğan", "Kılıç", "Aslan", "Koç", "Kurt" };
 
-    public static void Tohum(int tohum) => rnd = new Uretec(tohum);
+    public static void Tohum(int tohum) => uretec = new Uretec(tohum);
 
     /// <summary>min ile max arasında (ikisi dahil) tam sayı.</summary>
     public static long Sayi(long min, long max) => rnd.NextInt64(min, max + 1);
