@@ -1,6 +1,7 @@
 using System.Globalization;
 using CY.Veri;
 using Xunit;
+using static RandimanPro.Tests.Ortam;
 
 namespace RandimanPro.Tests;
 
@@ -8,43 +9,11 @@ public class EkranVeriTestleri
 {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     static string Once(double gun) => Saat.Simdi.AddDays(-gun).ToString("yyyy-MM-dd HH:mm:ss", Inv);
-    sealed record Temel(string E, long Urun, long Cari, long Silo);
-
-    // RpTestler.TemelKur'un özü: süne ret bantlı skala, ürün, (isteğe bağlı) 15.000 TL/t fiyat, çiftçi, 500 t silo.
-    static Temel TemelKur(Uygulama app, Kayit? cariEk = null, bool fiyat = true)
-    {
-        var e = Ek();
-        var skala = app.Kaydet("kalite_skala", new Kayit { ["ad"] = "Skala " + e, ["hububat_cinsi"] = "diger", ["aktif"] = 1 }, kalemler: new[]
-        {
-            new Kayit { ["sira"] = 1, ["parametre"] = "sune", ["alt_sinir"] = 3.5m, ["etki"] = "ret", ["deger"] = 0, ["yuvarlama"] = "taban", ["dusum_yontemi"] = "birebir" },
-        });
-        var urun = app.Kaydet("urun", new Kayit { ["kod"] = "TST-" + e, ["ad"] = "Test buğdayı " + e, ["grup"] = "hububat", ["hububat_cinsi"] = "diger", ["aktif"] = 1 });
-        if (fiyat) FiyatKur(app, urun, skala);
-        var cari = new Kayit { ["unvan"] = "Çiftçi " + e, ["tur"] = "ciftci", ["stopaj_tabi"] = 1, ["bagkur_tabi"] = 1, ["borsa_tabi"] = 0, ["aktif"] = 1 };
-        if (cariEk != null) cari.Birlestir(cariEk);
-        return new(e, urun, app.Kaydet("cari", cari), Silo(app, "T1"));
-    }
-
     static long FiyatKur(Uygulama app, long urun, long? skala = null) => app.Kaydet("alim_fiyati", new Kayit
     {
         ["urun_id"] = urun, ["kaynak_tur"] = "tumu", ["gecerlilik_bas"] = Once(3),
         ["baz_fiyat_ton"] = 15000, ["kalite_skala_id"] = skala, ["nakliye_tl_ton"] = 0, ["durum"] = "yururlukte",
     });
-
-    // Nem 12 / hl 78 / protein 12 kesinti ve prim doğurmaz: 20.000 kg net → 20.000 × 15 = 300.000 TL.
-    static long KabulEt(Uygulama app, Temel t, Kayit? ek = null, long dolu = 35000, long bos = 15000)
-    {
-        var k = new Kayit
-        {
-            ["tarih_saat"] = Tr.Simdi(), ["cari_id"] = t.Cari, ["kaynak_tur"] = "ciftci", ["urun_id"] = t.Urun,
-            ["dolu_tarti_kg"] = dolu, ["bos_tarti_kg"] = bos, ["silo_id"] = t.Silo, ["durum"] = "tamamlandi",
-            ["nem"] = 12, ["hektolitre"] = 78, ["protein"] = 12,
-        };
-        if (ek != null) k.Birlestir(ek);
-        return app.Kaydet("kabul", k);
-    }
-
-    static string Ek() => Guid.NewGuid().ToString("N")[..5].ToUpperInvariant();
 
     static long Silo(Uygulama app, string kod, decimal ton = 500, Kayit? ek = null)
     {

@@ -1,6 +1,7 @@
 using System.Globalization;
 using CY.Veri;
 using Xunit;
+using static RandimanPro.Tests.Ortam;
 
 namespace RandimanPro.Tests;
 
@@ -9,41 +10,8 @@ public class KuralTestleri
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-    private sealed record Temel(string E, long Urun, long Cari, long Silo);
-
-    // RpTestler.TemelKur'un bu testlere yeten kısmı: süne ret bandı, 15.000 TL/ton fiyat, cari, silo.
-    private static Temel TemelKur(Uygulama app, string cariTur = "ciftci")
-    {
-        string e = Guid.NewGuid().ToString("N")[..5].ToUpperInvariant();
-        long skala = app.Kaydet("kalite_skala", new Kayit { ["ad"] = $"Skala {e}", ["hububat_cinsi"] = "diger", ["aktif"] = 1 }, kalemler: new[]
-        {
-            new Kayit { ["sira"] = 1, ["parametre"] = "sune", ["alt_sinir"] = 3.5m, ["etki"] = "ret", ["deger"] = 0 },
-        });
-        long urun = app.Kaydet("urun", new Kayit { ["kod"] = $"TST-{e}", ["ad"] = $"Buğday {e}", ["grup"] = "hububat", ["hububat_cinsi"] = "diger", ["aktif"] = 1 });
-        app.Kaydet("alim_fiyati", new Kayit
-        {
-            ["urun_id"] = urun, ["kaynak_tur"] = "tumu", ["gecerlilik_bas"] = Saat.Simdi.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss", Inv),
-            ["baz_fiyat_ton"] = 15000, ["kalite_skala_id"] = skala, ["nakliye_tl_ton"] = 0, ["durum"] = "yururlukte",
-        });
-        long cari = app.Kaydet("cari", new Kayit { ["unvan"] = $"Cari {e}", ["tur"] = cariTur, ["stopaj_tabi"] = 1, ["bagkur_tabi"] = 1, ["borsa_tabi"] = 0, ["aktif"] = 1 });
-        long silo = Silo(app, $"T1-{e}", "hububat_silosu");
-        return new(e, urun, cari, silo);
-    }
-
     private static long Silo(Uygulama app, string kod, string tip, decimal kapasiteTon = 500, long? urun = null)
         => app.Kaydet("silo", new Kayit { ["kod"] = kod, ["ad"] = kod, ["tip"] = tip, ["kapasite_ton"] = kapasiteTon, ["urun_id"] = urun, ["kalite_grubu"] = "karisik", ["durum"] = "aktif" });
-
-    // 35.000 − 15.000 = 20.000 kg net; nem 12 ve hl 78 bant dışı → 20 t × 15.000 = 300.000 TL.
-    private static long KabulEt(Uygulama app, Temel t, Kayit? ek = null)
-    {
-        var k = new Kayit
-        {
-            ["tarih_saat"] = Tr.Simdi(), ["cari_id"] = t.Cari, ["kaynak_tur"] = "ciftci", ["urun_id"] = t.Urun, ["plaka"] = "70 TS 032",
-            ["dolu_tarti_kg"] = 35000, ["bos_tarti_kg"] = 15000, ["cuval_adedi"] = 0, ["silo_id"] = t.Silo, ["nem"] = 12, ["hektolitre"] = 78, ["durum"] = "tamamlandi",
-        };
-        if (ek != null) k.Birlestir(ek);
-        return app.Kaydet("kabul", k);
-    }
 
     // Serbest bırakılmış un partisi: her ambara 100 çuval × 50 kg = 5.000 kg lot.
     private static (long Un, long[] Lotlar) LotKur(Uygulama app, Temel t, params long[] ambarlar)
@@ -120,7 +88,7 @@ public class KuralTestleri
     {
         using var o = new Ortam();
         var app = o.App;
-        var t = TemelKur(app, "tuccar");
+        var t = TemelKur(app, new Kayit { ["tur"] = "tuccar" });
         long kid = KabulEt(app, t, new Kayit { ["kaynak_tur"] = "tuccar" });
 
         var h = Assert.Single(app.Listele("cari_hareket", new Kosul { ["kabul_id"] = kid }));
