@@ -125,18 +125,9 @@ internal static class Kabuk
         return acikFircalar[renk] = acik;
     }
 
+    /// <summary>Kabuğun yazısı: Ui.Yazi, 13 punto ve satır kaydırmalı.</summary>
     internal static TextBlock Yazi(string metin, double boyut = 13, bool kalin = false, bool gri = false, bool sar = true)
-    {
-        var t = new TextBlock
-        {
-            Text = metin,
-            FontSize = boyut,
-            FontWeight = kalin ? FontWeights.SemiBold : FontWeights.Normal,
-            TextWrapping = sar ? TextWrapping.Wrap : TextWrapping.NoWrap,
-        };
-        if (gri) t.Opacity = 0.65;
-        return t;
-    }
+        => Ui.Yazi(metin, gri, boyut, kalin, sar);
 
     /// <summary>Platformun düğmesi (Ui.Buton); stil ana, ikincil, hayalet, tehlike.</summary>
     internal static Button Dugme(string metin, Action tikla, string stil = "ikincil")
