@@ -603,34 +603,34 @@ internal sealed class AnaPencere : Window
 
         var aks = new List<UIElement>();
         aks.Add(Kabuk.Dugme("Kaydet", () =>
+        {
+            var hatalar = new List<string>();
+            var degerler = new List<(string Anahtar, string? Deger)>();
+            foreach (var (t, kutu) in kutular)
             {
-                var hatalar = new List<string>();
-                var degerler = new List<(string Anahtar, string? Deger)>();
-                foreach (var (t, kutu) in kutular)
+                var m = kutu.Text.Trim();
+                if (m.Length > 0 && Cevir.SayisalMi(t.Varsayilan))
                 {
-                    var m = kutu.Text.Trim();
-                    if (m.Length > 0 && Cevir.SayisalMi(t.Varsayilan))
-                    {
-                        m = m.Replace(',', '.');
-                        if (!decimal.TryParse(m, NumberStyles.Float, Inv, out _)) hatalar.Add(t.Etiket + " sayı olmalı.");
-                    }
-                    degerler.Add((t.Anahtar, m.Length > 0 ? m : null));
+                    m = m.Replace(',', '.');
+                    if (!decimal.TryParse(m, NumberStyles.Float, Inv, out _)) hatalar.Add(t.Etiket + " sayı olmalı.");
                 }
-                if (firma.Text.Trim().Length == 0) hatalar.Add(sektor.FirmaEtiketi + " adı boş olamaz.");
-                if (hatalar.Count > 0)
-                {
-                    app.Bildir("hata", string.Join(" ", hatalar));
-                    return;
-                }
-                app.Db.Islem(() =>
-                {
-                    app.AyarYaz("firma_adi", firma.Text.Trim());
-                    foreach (var (anahtar, deger) in degerler) app.SektorAyarYaz(anahtar, deger);
-                });
-                BasligiYaz();
-                app.Bildir("basari", "Ayarlar kaydedildi.");
-                Ciz();
-            }, "ana"));
+                degerler.Add((t.Anahtar, m.Length > 0 ? m : null));
+            }
+            if (firma.Text.Trim().Length == 0) hatalar.Add(sektor.FirmaEtiketi + " adı boş olamaz.");
+            if (hatalar.Count > 0)
+            {
+                app.Bildir("hata", string.Join(" ", hatalar));
+                return;
+            }
+            app.Db.Islem(() =>
+            {
+                app.AyarYaz("firma_adi", firma.Text.Trim());
+                foreach (var (anahtar, deger) in degerler) app.SektorAyarYaz(anahtar, deger);
+            });
+            BasligiYaz();
+            app.Bildir("basari", "Ayarlar kaydedildi.");
+            Ciz();
+        }, "ana"));
         return new Cizim("Ayarlar", kok, aks);
     }
 
