@@ -106,24 +106,8 @@ internal static class Kabuk
         }
     }
 
-    private static readonly Dictionary<string, Brush> acikFircalar = new();
-
     /// <summary>Satır rengi adından (sari, kirmizi, ...) açık zemin fırçası; renk yoksa null.</summary>
-    internal static Brush? AcikFirca(string? renk)
-    {
-        if (string.IsNullOrEmpty(renk)) return null;
-        if (acikFircalar.TryGetValue(renk, out var f)) return f;
-        var ana = Tema.Renk(renk);
-        Brush acik;
-        if (ana is SolidColorBrush s) acik = new SolidColorBrush(Color.FromArgb(56, s.Color.R, s.Color.G, s.Color.B));
-        else
-        {
-            acik = ana.CloneCurrentValue();
-            acik.Opacity = 0.22;
-        }
-        acik.Freeze();
-        return acikFircalar[renk] = acik;
-    }
+    internal static Brush? AcikFirca(string? renk) => string.IsNullOrEmpty(renk) ? null : Tema.Ton(renk, 56);
 
     /// <summary>Kabuğun yazısı: Ui.Yazi, 13 punto ve satır kaydırmalı.</summary>
     internal static TextBlock Yazi(string metin, double boyut = 13, bool kalin = false, bool gri = false, bool sar = true)
