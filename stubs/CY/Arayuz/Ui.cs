@@ -470,7 +470,8 @@ public static class Ui
 
     /// <summary>
     /// Alanın türüne göre girdi: ref → kayıt seçimi (Deger long kimlik), secim → seçenek (Deger kod),
-    /// ondalik/tam → sayı, tarih/tarih_saat → tarih (Deger metin), bayrak → onay kutusu (1/0), diğerleri metin.
+    /// ikisinde de boş ilk seçenek null verir; ondalik/tam → sayı, tarih → tarih, tarih_saat → "gg.aa.yyyy ss:dd"
+    /// metni (Deger metin), bayrak → onay kutusu (1/0), diğerleri metin.
     /// </summary>
     public static AlanGirdisi AlanGirdisi(Uygulama app, Alan alan, object? deger = null)
     {
@@ -480,17 +481,17 @@ public static class Ui
         {
             case "ref":
                 var tablo = alan.Tablo ?? "";
-                var kayitlar = tablo.Length == 0 ? new List<Kayit>() : app.Listele(tablo, null, null, 500);
+                var kayitlar = tablo.Length == 0 ? new List<Kayit>() : app.Listele(tablo);
                 var kayitSec = Secim(alan.Etiket, kayitlar
-                    .Select(k => new SecimOgesi(k.Id.ToString(Inv), app.GorunumAdi(tablo, k.Id)))
-                    .OrderBy(o => o.Metin, StringComparer.Create(Bicim.Kultur, true)));
-                g.Oku = () => kayitSec.SeciliDeger is { } v ? long.Parse(v, Inv) : null;
-                g.Yaz = v => kayitSec.SeciliDeger = Cevir.Bos(v) ? null : Cevir.Tam(v).ToString(Inv);
+                    .Select(k => new SecimOgesi(k.Id.ToString(Inv), app.GorunumAdi(tablo, k)))
+                    .OrderBy(o => o.Metin, StringComparer.Create(Bicim.Kultur, true)).Prepend(new SecimOgesi("", "")));
+                g.Oku = () => kayitSec.SeciliDeger is { Length: > 0 } v ? long.Parse(v, Inv) : null;
+                g.Yaz = v => kayitSec.SeciliDeger = Cevir.Bos(v) ? "" : Cevir.Tam(v).ToString(Inv);
                 girdi = kayitSec;
                 break;
             case "secim":
-                var secenekSec = Secim(alan.Etiket, alan.Secenekler.Select(s => new SecimOgesi(s.Kod, s.Etiket)));
-                g.Oku = () => secenekSec.SeciliDeger;
+                var secenekSec = Secim(alan.Etiket, alan.Secenekler.Select(s => new SecimOgesi(s.Kod, s.Etiket)).Prepend(new SecimOgesi("", "")));
+                g.Oku = () => secenekSec.SeciliDeger is { Length: > 0 } v ? v : null;
                 g.Yaz = v => secenekSec.SeciliDeger = Cevir.Metin(v);
                 girdi = secenekSec;
                 break;
@@ -502,12 +503,20 @@ public static class Ui
                 g.Yaz = v => sayi.Deger = Cevir.NullVeyaBos(v) ? null : Cevir.Ondalik(v);
                 girdi = sayi;
                 break;
-            case "tarih" or "tarih_saat":
+            case "tarih":
                 var tarih = Tarih(alan.Etiket);
-                var bicim = alan.Tur == "tarih" ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss";
-                g.Oku = () => tarih.Deger?.ToString(bicim, Inv);
+                g.Oku = () => tarih.Deger?.ToString("yyyy-MM-dd", Inv);
                 g.Yaz = v => tarih.Deger = Cevir.Tarih(v);
                 girdi = tarih;
+                break;
+            case "tarih_saat":
+                // Değiştirilmeyen metin ilk değeri saniyesiyle verir; tarih olmayan metin denetime olduğu gibi gider.
+                var tarihSaat = Metin(alan.Etiket, null, "gg.aa.yyyy ss:dd");
+                object? ilk = null;
+                g.Oku = () => tarihSaat.Deger == Tr.TarihSaatBicim(ilk) ? ilk
+                    : Cevir.Tarih(tarihSaat.Deger)?.ToString("yyyy-MM-dd HH:mm:ss", Inv) ?? tarihSaat.Deger;
+                g.Yaz = v => tarihSaat.Deger = Tr.TarihSaatBicim(ilk = v);
+                girdi = tarihSaat;
                 break;
             case "bayrak":
                 var kutu = new CheckBox { Content = alan.Etiket, Margin = new Thickness(0, 4, 0, 6) };

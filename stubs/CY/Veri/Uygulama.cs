@@ -88,10 +88,15 @@ public partial class Uygulama : IDisposable
     public string GorunumAdi(string varlik, long id)
     {
         var k = id == 0 ? null : Bul(varlik, id);
-        if (k is null) return "";
+        return k is null ? "" : GorunumAdi(varlik, k);
+    }
+
+    /// <summary>Elde olan kaydın görünen adı; seçim listeleri her kaydı yeniden okumaz.</summary>
+    public string GorunumAdi(string varlik, Kayit k)
+    {
         var v = Varlik(varlik);
         var ad = string.Join(" ", v.Gorunum.Select(k.Metin).Where(s => s.Length > 0));
-        return ad.Length > 0 ? ad : v.Etiket + " #" + id;
+        return ad.Length > 0 ? ad : v.Etiket + " #" + k.Id;
     }
 
     /// <summary>Seçim alanındaki kodun etiketi; etiket yoksa boş metin.</summary>
