@@ -231,7 +231,7 @@ internal sealed class AnaPencere : Window
 
     private static UIElement HataKutusu(Exception e)
     {
-        var t = Kabuk.Yazi((e is Hata ? "" : e.GetType().Name + ": ") + Kabuk.HataMetni(e));
+        var t = Kabuk.Yazi((e is Hata ? "" : e.GetType().Name + ": ") + e.Message);
         t.Foreground = Tema.Renk("kirmizi");
         return t;
     }
@@ -479,7 +479,7 @@ internal sealed class AnaPencere : Window
                 ? Kabuk.Yazi("Kalem yok.", gri: true)
                 : KayitTablosu(kv, kalemler.Select(x => (x, (string?)null)).ToList(), Array.Empty<string>(), null);
             if (govde is DataGrid dg) dg.MaxHeight = 420;
-            sayfa.Children.Add(Bolum(kv.Etiket + " (" + kalemler.Count.ToString(Inv) + ")", govde));
+            sayfa.Children.Add(new Border { Margin = new Thickness(0, 18, 0, 0), Child = Ui.Bolum(kv.Etiket + " (" + kalemler.Count.ToString(Inv) + ")", govde) });
         }
 
         foreach (var ek in app.Davranis.DetayEkleri(varlik))
@@ -507,7 +507,7 @@ internal sealed class AnaPencere : Window
             aks.Add(Kabuk.Dugme("Düzenle", () => { if (FormAc(varlik, id) is not null) Ciz(); }, "ana"));
             aks.Add(Kabuk.Dugme("Sil", () => KayitSil(varlik, id), "tehlike"));
         }
-        return new Cizim(v.Etiket + ": " + app.GorunumAdi(varlik, id), sayfa, aks);
+        return new Cizim(v.Etiket + ": " + app.GorunumAdi(varlik, k), sayfa, aks);
     }
 
     private static UIElement AlanKutusu(string etiket, string deger)
@@ -526,16 +526,6 @@ internal sealed class AnaPencere : Window
         return b;
     }
 
-    private static UIElement Bolum(string baslik, UIElement icerik)
-    {
-        var p = new StackPanel { Margin = new Thickness(0, 18, 0, 0) };
-        var t = Kabuk.Yazi(baslik, 15, kalin: true);
-        t.Margin = new Thickness(0, 0, 0, 6);
-        p.Children.Add(t);
-        p.Children.Add(icerik);
-        return p;
-    }
-
     /// <summary>Belgenin HTML'ini geçici dosyaya yazar ve varsayılan tarayıcıda açar.</summary>
     private void BelgeAc(string belge, string varlik, long id)
     {
@@ -548,7 +538,7 @@ internal sealed class AnaPencere : Window
         }
         catch (Exception e) when (e is Hata or IOException or UnauthorizedAccessException)
         {
-            Kabuk.Mesaj(Kabuk.HataMetni(e), Uygulama.BelgeAdi(belge), MessageBoxButton.OK, MessageBoxImage.Warning);
+            Kabuk.Mesaj(e.Message, Uygulama.BelgeAdi(belge), MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 
@@ -562,7 +552,7 @@ internal sealed class AnaPencere : Window
         }
         catch (Hata h)
         {
-            Kabuk.Mesaj(Kabuk.HataMetni(h), "Silinemedi", MessageBoxButton.OK, MessageBoxImage.Warning);
+            Kabuk.Mesaj(h.Message, "Silinemedi", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         app.Bildir("basari", ad + " silindi.");

@@ -17,7 +17,7 @@ public static class Baslat
         wpf.Resources.MergedDictionaries.Add(Tema.Sozluk());
         wpf.DispatcherUnhandledException += (_, e) =>
         {
-            Kabuk.Mesaj(Kabuk.HataMetni(e.Exception), "Beklenmeyen hata", MessageBoxButton.OK,
+            Kabuk.Mesaj(e.Exception.Message, "Beklenmeyen hata", MessageBoxButton.OK,
                 e.Exception is Hata ? MessageBoxImage.Warning : MessageBoxImage.Error);
             e.Handled = true;
         };
@@ -62,9 +62,6 @@ internal static class Kabuk
         => Sahip() is { } s
             ? MessageBox.Show(s, mesaj, baslik, dugmeler, simge, MessageBoxResult.None)
             : MessageBox.Show(mesaj, baslik, dugmeler, simge, MessageBoxResult.None);
-
-    internal static string HataMetni(Exception e)
-        => e is DogrulamaHatasi d ? string.Join(" ", d.Hatalar.Values) : e.Message;
 
     /// <summary>"silo-panosu" → "Silo panosu".</summary>
     internal static string Baslikla(string ad)
@@ -258,7 +255,7 @@ internal sealed class GirisPenceresi : Window
         }
         catch (Exception e) when (e is not OutOfMemoryException)
         {
-            Hata(Kabuk.HataMetni(e));
+            Hata(e.Message);
             return;
         }
         if (!app.GirisYap(eposta, sifre)) { Hata("Oturum açılamadı."); return; }

@@ -46,7 +46,7 @@ public static class KayitIslemleri
         }
         catch (Hata h)
         {
-            app.Bildir("hata", h is DogrulamaHatasi d ? string.Join(" ", d.Hatalar.Values) : h.Message);
+            app.Bildir("hata", h.Message);
             return false;
         }
     }

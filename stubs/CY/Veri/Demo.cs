@@ -73,7 +73,7 @@ public static class Demo
     /// <summary>Unvandan ASCII e-posta adresi.</summary>
     public static string Eposta(string unvan)
     {
-        var ascii = unvan.ToLower(new CultureInfo("tr-TR")).Replace('ı', 'i').Replace('ğ', 'g').Replace('ü', 'u')
+        var ascii = unvan.ToLower(Bicim.Kultur).Replace('ı', 'i').Replace('ğ', 'g').Replace('ü', 'u')
             .Replace('ş', 's').Replace('ö', 'o').Replace('ç', 'c');
         var ad = string.Concat(ascii.Where(char.IsAsciiLetterOrDigit).Take(16));
         return (ad.Length > 0 ? ad : "iletisim") + "@example.com";

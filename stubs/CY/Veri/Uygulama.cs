@@ -290,7 +290,7 @@ public partial class Uygulama : IDisposable
 
     /// <summary>Sektör ayarı: kayıtlı değer ya da çağıranın varsayılanı.</summary>
     public object? SektorAyar(string anahtar, object? varsayilan = null)
-        => Db.DegerMetin("SELECT `deger` FROM `ayar` WHERE `anahtar` = ?", "sektor." + anahtar) is { Length: > 0 } d ? d : varsayilan;
+        => Ayar("sektor." + anahtar) is { Length: > 0 } d ? d : varsayilan;
 
     public void SektorAyarYaz(string anahtar, string? deger) => AyarYaz("sektor." + anahtar, deger);
 
