@@ -106,9 +106,9 @@ public static class PacalHesapSayfasi
             // search runs again from the stored values rather than from the controls.
             b.Parametreler["urun"] = urunSec.SeciliDeger;
             b.Parametreler["toplam"] = Cevir.Metin(toplamKutu.Deger);
-            // Only ticked boxes are kept; a locked or empty silo cannot be ticked, so it never
-            // reaches the search.
-            b.Parametreler["silo"] = string.Join(",", kutular.Where(x => x.Kutu.IsChecked == true).Select(x => x.Id.ToString(Bicim.Kultur)));
+            // Only ticked boxes that can be ticked are kept; a restored tick on a locked or empty
+            // silo is dropped, so it never reaches the search.
+            b.Parametreler["silo"] = string.Join(",", kutular.Where(x => x.Kutu.IsChecked == true && x.Kutu.IsEnabled).Select(x => x.Id.ToString(Bicim.Kultur)));
             b.Yenile();
         });
         var siloBolumu = silolar.Children.Count > 0 ? (UIElement)silolar : Ui.Bos("Hububat silosu tanımlı değil.", "depo");

@@ -1092,7 +1092,7 @@ public static class Rp
         decimal kesinti = 0;
         foreach (var (alan, varsayilan, ayar) in Kesintiler)
             if (cari is not null && !Cevir.Bos(cari[alan + "_tabi"]))
-                kesinti += brut * Ayar(app, ayar, varsayilan) / 100m;
+                kesinti += Yuvarla(brut * Ayar(app, ayar, varsayilan) / 100m, 2);
         // Mahsup, kesintiler sonrası kalan tutarı (kuruşa aşağı yuvarlanmış) ve açık avansı aşmaz.
         var avans = Math.Min(AcikAvans(app, cariId), Math.Max(Math.Floor((brut - kesinti) * 100m) / 100m, 0m));
         var makbuz = new Kayit { ["cari_id"] = cariId, ["tarih"] = tarih ?? Tr.Bugun(), ["avans_mahsup"] = avans, ["odeme_sekli"] = "havale_eft", ["durum"] = "taslak" };

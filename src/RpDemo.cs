@@ -238,10 +238,10 @@ public static class RpDemo
             var urun = i % 3 == 1 ? "bym" : "krs";
             Kayit? ek = null;
             string kaynakTur; long cari;
-            // The modulo rules are checked in order: i = 3, 10, 17 and 24 go to traders, so i = 24
-            // never becomes a deposit intake despite being listed there.
-            if (i % 7 == 3) { kaynakTur = "tuccar"; cari = traderlar[i / 7 % 2]; }
-            else if (i == 10) { kaynakTur = "tmo"; cari = musteriler["tmo"]; }
+            // The rules are checked in order: i = 10 is the TMO intake, i = 3, 17 and 24 go to
+            // traders, so i = 24 never becomes a deposit intake despite being listed there.
+            if (i == 10) { kaynakTur = "tmo"; cari = musteriler["tmo"]; }
+            else if (i % 7 == 3) { kaynakTur = "tuccar"; cari = traderlar[i / 7 % 2]; }
             else if (i is 5 or 18 or 24) { kaynakTur = "emanet"; cari = cifciler[i == 18 ? 6 : 8]; }
             else { kaynakTur = "ciftci"; cari = cifciler[i % 8]; }
             // Quality overrides for specific indexes drive scale outcomes: moisture above 17 falls

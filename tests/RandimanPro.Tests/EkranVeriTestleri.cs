@@ -85,6 +85,16 @@ public class EkranVeriTestleri
         Assert.All(new[] { k1, k2, k3 }, id => Assert.Equal("hakediste", app.Bul("kabul", id)!.Metin("odeme_durumu")));
         Assert.Equal("bekliyor", app.Bul("kabul", dun)!.Metin("odeme_durumu"));
         Assert.Empty(app.Listele("mustahsil_makbuz", new Kosul { ["cari_id"] = bos }));
+
+        // Avansı hakedişi aşan, üç kesintiye tabi çiftçi: 19.050 kg × 15.050 = 286.702,50 brüt;
+        // kuruşa yuvarlanan kesintiler 9.174,49, mahsup kalanın tamamı, net 0.
+        var t3 = TemelKur(app, new Kayit { ["borsa_tabi"] = 1 }, fiyat: false);
+        app.Kaydet("alim_fiyati", new Kayit { ["urun_id"] = t3.Urun, ["kaynak_tur"] = "tumu", ["gecerlilik_bas"] = Once(3), ["baz_fiyat_ton"] = 15050, ["durum"] = "yururlukte" });
+        app.Kaydet("cari_hareket", new Kayit { ["tarih"] = Bugun, ["cari_id"] = t3.Cari, ["tur"] = "avans", ["tutar"] = 300000, ["odeme_sekli"] = "nakit" });
+        KabulEt(app, t3, dolu: 34050);
+        Assert.Equal(1, OdemeMerkeziSayfasi.HakedisHazirla(app, new[] { t3.Cari }, Bugun, Bugun));
+        var m3 = Makbuz(app, t3.Cari);
+        Assert.Equal((286702.50m, 277528.01m, 0m), (m3.Ondalik("brut_tutar"), m3.Ondalik("avans_mahsup"), m3.Ondalik("net_odenecek")));
     }
 
     [Fact]
