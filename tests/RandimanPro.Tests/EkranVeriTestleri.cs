@@ -9,10 +9,10 @@ public class EkranVeriTestleri
 {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     static string Once(double gun) => Saat.Simdi.AddDays(-gun).ToString("yyyy-MM-dd HH:mm:ss", Inv);
-    static long FiyatKur(Uygulama app, long urun, long? skala = null) => app.Kaydet("alim_fiyati", new Kayit
+    static long FiyatKur(Uygulama app, long urun, long? skala = null, decimal baz = 15000) => app.Kaydet("alim_fiyati", new Kayit
     {
         ["urun_id"] = urun, ["kaynak_tur"] = "tumu", ["gecerlilik_bas"] = Once(3),
-        ["baz_fiyat_ton"] = 15000, ["kalite_skala_id"] = skala, ["nakliye_tl_ton"] = 0, ["durum"] = "yururlukte",
+        ["baz_fiyat_ton"] = baz, ["kalite_skala_id"] = skala, ["nakliye_tl_ton"] = 0, ["durum"] = "yururlukte",
     });
 
     static long Silo(Uygulama app, string kod, decimal ton = 500, Kayit? ek = null)
@@ -89,7 +89,7 @@ public class EkranVeriTestleri
         // Avansı hakedişi aşan, üç kesintiye tabi çiftçi: 19.050 kg × 15.050 = 286.702,50 brüt;
         // kuruşa yuvarlanan kesintiler 9.174,49, mahsup kalanın tamamı, net 0.
         var t3 = TemelKur(app, new Kayit { ["borsa_tabi"] = 1 }, fiyat: false);
-        app.Kaydet("alim_fiyati", new Kayit { ["urun_id"] = t3.Urun, ["kaynak_tur"] = "tumu", ["gecerlilik_bas"] = Once(3), ["baz_fiyat_ton"] = 15050, ["durum"] = "yururlukte" });
+        FiyatKur(app, t3.Urun, baz: 15050);
         app.Kaydet("cari_hareket", new Kayit { ["tarih"] = Bugun, ["cari_id"] = t3.Cari, ["tur"] = "avans", ["tutar"] = 300000, ["odeme_sekli"] = "nakit" });
         KabulEt(app, t3, dolu: 34050);
         Assert.Equal(1, OdemeMerkeziSayfasi.HakedisHazirla(app, new[] { t3.Cari }, Bugun, Bugun));
