@@ -59,7 +59,7 @@ public static class Rp
 
         // Nem ya da hektolitre girilmemişse kabul "analiz bekliyor" sayılır. Diğer analizlerin
         // eksikliği bunu tetiklemez.
-        var fiyatSiz    = Sayi(k["nem"]) is null || Sayi(k["hektolitre"]) is null;
+        var analizEksik = Sayi(k["nem"]) is null || Sayi(k["hektolitre"]) is null;
         var karantinada = skala.Karantina.Count > 0;
         var emanet      = kaynak == "emanet";                                           // emanet alımda fiyat yok
         // Elle fiyat, işaret açık ve birim fiyat sıfırdan büyükse geçerlidir. Geçerliyse skala
@@ -99,7 +99,7 @@ public static class Rp
 
         // Öncelik sırası önemlidir: eksik analiz ret bandından önce gelir. Nem ya da hektolitre
         // girilmemiş fiş, ret bandında olsa bile "analiz bekliyor" önerisi alır.
-        var oneri = fiyatSiz ? "analiz_bekliyor"
+        var oneri = analizEksik ? "analiz_bekliyor"
                   : skala.Ret.Count > 0 ? "ret"
                   : emanet ? "emanete_alindi"
                   : fiyatVar ? "kabul" : "fiyat_bekliyor";
@@ -650,10 +650,10 @@ public static class Rp
         // İmza silo id'si ile iki basamağa yuvarlanmış oranı kalem sırasıyla birleştirir. Aynı
         // kalemlerin farklı sırada gelmesi de değişiklik sayılır.
         static string Imza(IEnumerable<Kayit> k) => string.Join("|", k.Select(x => x.Tam("silo_id") + ":" + Cevir.Metin(Yuvarla(x.Ondalik("oran_yuzde"), 2))));
-        var once = eski?.Id ?? 0L;
+        var eskiId = eski?.Id ?? 0L;
         // Kalemler gelmemişse kayıtlı kalemler kullanılır. Yeni kayıtta kalem yoksa boş listeyle
         // devam edilir.
-        var kalemler = gelen ?? (once != 0 ? app.Kalemler("pacal", once) : new List<Kayit>());
+        var kalemler = gelen ?? (eskiId != 0 ? app.Kalemler("pacal", eskiId) : new List<Kayit>());
         var durum = p.MetinVeyaNull("durum") ?? "taslak";
         var eskiDurum = eski?.MetinVeyaNull("durum");
 
@@ -666,7 +666,7 @@ public static class Rp
         // alanını eski halinden korur. Sonraki silo kontrolleri ve tahmin bu durumda hiç çalışmaz.
         if (eskiDurum == "uygulandi" && eski is not null)
         {
-            if (Imza(app.Kalemler("pacal", once)) != Imza(kalemler) || Math.Abs(toplam - eski.Ondalik("toplam_kg")) > 0.1m)
+            if (Imza(app.Kalemler("pacal", eskiId)) != Imza(kalemler) || Math.Abs(toplam - eski.Ondalik("toplam_kg")) > 0.1m)
                 throw new Hata("Uygulanmış paçalın siloları, oranları ve miktarı değiştirilemez.");
             // Uygulanmış paçalın hesaplanan alanları sabit kalır.
             foreach (var alan in new[] { "tahmini_protein", "tahmini_gluten", "tahmini_sedim", "tahmini_fn", "tahmini_hl", "tahmini_sune",
@@ -674,7 +674,7 @@ public static class Rp
                 p[alan] = eski[alan];
             // Reddedilmemiş bir üretim partisine bağlı paçalın iptali, tüketilen buğdayı siloya
             // geri yazacağı için engellenir.
-            if (durum == "iptal" && app.Db.DegerTam("SELECT COUNT(*) FROM `uretim_partisi` WHERE `pacal_id` = ? AND `durum` != 'red'", once) > 0)
+            if (durum == "iptal" && app.Db.DegerTam("SELECT COUNT(*) FROM `uretim_partisi` WHERE `pacal_id` = ? AND `durum` != 'red'", eskiId) > 0)
                 throw new Hata("Bu paçala bağlı üretim partisi var; paçal geri alınamaz.");
             return p;
         }
@@ -703,15 +703,15 @@ public static class Rp
         // Tahmini analiz: oran ağırlıklı ortalama.
         var tahmin = PacalTahmin(app, kalemler);
         p["toplam_oran"] = tahmin.ToplamOran;
-        p["tahmini_protein"] = (decimal?)tahmin["protein"];
-        p["tahmini_gluten"] = (decimal?)tahmin["yas_gluten"];
-        p["tahmini_sedim"] = (decimal?)tahmin["sedimantasyon"];
+        p["tahmini_protein"] = tahmin["protein"];
+        p["tahmini_gluten"] = tahmin["yas_gluten"];
+        p["tahmini_sedim"] = tahmin["sedimantasyon"];
         // Tahmini FN tam sayı olarak yazılır.
         p["tahmini_fn"] = tahmin["dusme_sayisi"] is { } fn ? (long)fn : null;
-        p["tahmini_hl"] = (decimal?)tahmin["hektolitre"];
-        p["tahmini_sune"] = (decimal?)tahmin["sune"];
-        p["tahmini_nem"] = (decimal?)tahmin["nem"];
-        p["tahmini_maliyet_ton"] = (decimal?)tahmin.MaliyetTon;
+        p["tahmini_hl"] = tahmin["hektolitre"];
+        p["tahmini_sune"] = tahmin["sune"];
+        p["tahmini_nem"] = tahmin["nem"];
+        p["tahmini_maliyet_ton"] = tahmin.MaliyetTon;
 
         var urun = Cevir.Bos(p["hedef_urun_id"]) ? null : app.Bul("urun", p.Tam("hedef_urun_id"));
         var sapmalar = HedefSapmalari(t => tahmin[t], urun).Item1;
@@ -914,8 +914,8 @@ public static class Rp
     /// <summary>Müstahsil makbuzu kaydından önce: kabul kontrolleri, brüt, yasal kesintiler, avans mahsubu ve net.</summary>
     public static Kayit MakbuzOnce(Kayit m, Kayit? eski, Uygulama app, List<Kayit>? gelen)
     {
-        var once = eski?.Id ?? 0L;
-        var kalemler = gelen ?? (once != 0 ? app.Kalemler("mustahsil_makbuz", once) : new List<Kayit>());
+        var eskiId = eski?.Id ?? 0L;
+        var kalemler = gelen ?? (eskiId != 0 ? app.Kalemler("mustahsil_makbuz", eskiId) : new List<Kayit>());
         var cari = !Cevir.Bos(m["cari_id"]) ? app.Bul("cari", m.Tam("cari_id")) : null;
         // Çiftçi seçilmeden hiçbir hesap yapılmaz.
         if (cari is null) throw new Hata("Çiftçi seçin.");
@@ -939,7 +939,7 @@ public static class Rp
             // Kabul, iptal edilmemiş başka bir hakedişte yer alıyorsa alınamaz. Kaydın kendisi "id
             // != ?" ile hariç tutulur; yeni kayıtta bu değer 0'dır.
             if (durum != "iptal" && app.Db.DegerTam("SELECT COUNT(*) FROM `makbuz_kalem` mk JOIN `mustahsil_makbuz` m ON m.`id` = mk.`mustahsil_makbuz_id` WHERE mk.`kabul_id` = ? AND m.`durum` != 'iptal' AND m.`id` != ?",
-                kabul.Id, once) > 0) throw new Hata(no + " başka bir hakedişte.");
+                kabul.Id, eskiId) > 0) throw new Hata(no + " başka bir hakedişte.");
             brut += kabul.Ondalik("tutar");
             var t = Gun(kabul["tarih_saat"]);
             // Dönem başı ve sonu, kabul günlerinin metin karşılaştırmasıyla bulunan en küçük ve en
@@ -974,7 +974,7 @@ public static class Rp
         var mahsup = Yuvarla(m.Ondalik("avans_mahsup"), 2);
         // Açık avans hesaplanırken bu hakedişin kendi mahsubu dışarıda bırakılır. Aksi halde kendi
         // mahsubu açık avanstan iki kez düşülmüş olurdu.
-        var acik = AcikAvans(app, cari.Id, once);
+        var acik = AcikAvans(app, cari.Id, eskiId);
         if (mahsup > acik + 0.01m) throw new Hata($"Avans mahsubu açık avanstan ({Tr.ParaBicim(acik, "₺")}) büyük olamaz.");
         // Net örneği: brüt 100.000 ₺, stopaj 2.000, Bağ-Kur 1.000, borsa 200, mahsup 5.000 ise net
         // 91.800 ₺ olur. Diğer kesinti yuvarlanmadan düşülür.
@@ -1111,11 +1111,10 @@ public static class Rp
         // "uygun" olur.
         void Kontrol(string alan, bool ihlal, string kod)
         {
-            var kv = eski?.MetinVeyaNull(alan);
-            s[alan] = ihlal ? (kv == "onaylandi" ? "onaylandi" : kod) : "uygun";
+            s[alan] = ihlal ? (eski?.MetinVeyaNull(alan) == "onaylandi" ? "onaylandi" : kod) : "uygun";
         }
-        var once = eski?.Id ?? 0L;
-        var kalemler = gelen ?? (once != 0 ? app.Kalemler("sevkiyat", once) : new List<Kayit>());
+        var eskiId = eski?.Id ?? 0L;
+        var kalemler = gelen ?? (eskiId != 0 ? app.Kalemler("sevkiyat", eskiId) : new List<Kayit>());
         var durum = s.MetinVeyaNull("durum") ?? "hazirlaniyor";
         // Önceden sevk edilmiş kayıtta lot ve kalan kontrolleri yeniden yapılmaz.
         var eskiSevk = eski?.Metin("durum") == "sevk_edildi";
@@ -1126,35 +1125,35 @@ public static class Rp
         {
             var kg = KalemKg(k);
             // İskontolu ton fiyatı: 8.000 ₺ × (1 − 5 / 100) = 7.600 ₺.
-            var fy = k.Ondalik("birim_fiyat_ton") * (1 - k.Ondalik("iskonto_yuzde") / 100m);
+            var iskontoluFiyat = k.Ondalik("birim_fiyat_ton") * (1 - k.Ondalik("iskonto_yuzde") / 100m);
             // Matrah kalem kalem kuruşa yuvarlanarak toplanır. SevkiyatSonra'daki kalem
             // tutarlarıyla aynı sonucu verir.
-            matrah += Yuvarla(kg / 1000m * fy, 2);
+            matrah += Yuvarla(kg / 1000m * iskontoluFiyat, 2);
             toplamKg += kg;
-            var ue = Cevir.Bos(k["uretim_kalem_id"]) ? null : app.Db.Satir("SELECT * FROM `uretim_kalem` WHERE `id` = ?", k.Tam("uretim_kalem_id"));
+            var lot = Cevir.Bos(k["uretim_kalem_id"]) ? null : app.Db.Satir("SELECT * FROM `uretim_kalem` WHERE `id` = ?", k.Tam("uretim_kalem_id"));
             // Ürün önce bağlı lottan, yoksa kalemdeki üründen alınır.
-            var uid = ue is not null ? ue.Tam("urun_id") : k.Tam("urun_id");
+            var uid = lot is not null ? lot.Tam("urun_id") : k.Tam("urun_id");
             var u = uid != 0 ? app.Bul("urun", uid) : null;
             // Teorik araç yükü kalem kg'ına boş çuval darası eklenerek bulunur. Örnek: 500 çuval ×
             // 50 kg + 500 × 0,15 kg = 25.075 kg.
             teorikKg += kg + k.Tam("cuval_adedi") * (u?.Ondalik("bos_ambalaj_dara_kg") ?? 0);
-            if (ue is not null && durum != "iptal" && !eskiSevk)
+            if (lot is not null && durum != "iptal" && !eskiSevk)
             {
-                if (ue.Metin("lot_durum") != "serbest") throw new Hata("Lot " + ue.Metin("lot_no") + " serbest bırakılmamış (karantinada ya da reddedilmiş); sevkiyata eklenemez.");
+                if (lot.Metin("lot_durum") != "serbest") throw new Hata("Lot " + lot.Metin("lot_no") + " serbest bırakılmamış (karantinada ya da reddedilmiş); sevkiyata eklenemez.");
                 var kalan = app.Db.DegerOndalik("""
                     SELECT COALESCE(SUM(sk.`miktar_kg`),0) FROM `sevkiyat_kalem` sk JOIN `sevkiyat` s ON s.`id` = sk.`sevkiyat_id`
                     WHERE sk.`uretim_kalem_id` = ? AND s.`durum` = 'sevk_edildi' AND s.`id` != ?
-                """, ue.Id, once);
+                """, lot.Id, eskiId);
                 // Lotun kalanı, bu kayıt dışındaki sevk edilmiş sevkiyatlar düşülerek bulunur.
                 // Aynı sevkiyatta aynı lot iki kalemde yer alırsa her kalem ayrı ayrı
                 // karşılaştırılır.
-                if (kg > ue.Ondalik("miktar_kg") - kalan + 0.1m)
-                    throw new Hata("Lot " + ue.Metin("lot_no") + " kalanı yetersiz: " + Tr.SayiBicim(ue.Ondalik("miktar_kg") - kalan, 0) + " kg kaldı.");
+                if (kg > lot.Ondalik("miktar_kg") - kalan + 0.1m)
+                    throw new Hata("Lot " + lot.Metin("lot_no") + " kalanı yetersiz: " + Tr.SayiBicim(lot.Ondalik("miktar_kg") - kalan, 0) + " kg kaldı.");
             }
             // Maliyet altı fiyat, iskontolu fiyat ürün kartı maliyetinin yarım kuruştan fazla
             // altındaysa sayılır. Fiyatı ya da maliyeti 0 olan kalem denetlenmez.
-            if (u is not null && u.Ondalik("birim_maliyet_ton") > 0 && fy > 0 && fy < u.Ondalik("birim_maliyet_ton") - 0.005m)
-                sorunluFiyatlar.Add(u.Metin("ad") + " (" + Tr.ParaBicim(fy, "₺") + " < " + Tr.ParaBicim(u["birim_maliyet_ton"], "₺") + ")");
+            if (u is not null && u.Ondalik("birim_maliyet_ton") > 0 && iskontoluFiyat > 0 && iskontoluFiyat < u.Ondalik("birim_maliyet_ton") - 0.005m)
+                sorunluFiyatlar.Add(u.Metin("ad") + " (" + Tr.ParaBicim(iskontoluFiyat, "₺") + " < " + Tr.ParaBicim(u["birim_maliyet_ton"], "₺") + ")");
         }
         s["matrah"] = Yuvarla(matrah, 2);
         // Belgede KDV oranı varsa o korunur; yoksa ayardan okunup yazılır.
@@ -1182,7 +1181,7 @@ public static class Rp
         decimal toplamAlinacak = 0m;
         if (cari is not null && limit > 0)
         {
-            var beklemede = app.Db.DegerOndalik("SELECT COALESCE(SUM(`genel_toplam`),0) FROM `sevkiyat` WHERE `cari_id` = ? AND `durum` = 'hazirlaniyor' AND `id` != ?", cari.Id, once);
+            var beklemede = app.Db.DegerOndalik("SELECT COALESCE(SUM(`genel_toplam`),0) FROM `sevkiyat` WHERE `cari_id` = ? AND `durum` = 'hazirlaniyor' AND `id` != ?", cari.Id, eskiId);
             // Sevk edilmiş sevkiyat zaten cari bakiyededir. Bu yüzden kendi tutarı ikinci kez
             // eklenmez; bekleyenlerden de "id != ?" ile hariç tutulur.
             toplamAlinacak = CariBakiye(app, cari.Id) + beklemede + (eskiSevk ? 0m : genelToplam);
@@ -1197,14 +1196,14 @@ public static class Rp
         // Onay yalnızca sevk edildi durumuna ilk geçişte istenir.
         if (durum == "sevk_edildi" && !eskiSevk)
         {
-            var onayli = new List<string>();
-            if (s.Metin("risk_kontrol") == "limit_asimi") onayli.Add("kredi limiti aşımı (risk " + Tr.ParaBicim(toplamAlinacak, "₺") + " > " + Tr.ParaBicim(limit, "₺") + ")");
-            if (s.Metin("fiyat_kontrol") == "maliyet_alti") onayli.Add("maliyet altı fiyat: " + string.Join(", ", sorunluFiyatlar));
-            if (s.Metin("tarti_onay") == "tolerans_disi") onayli.Add("tartı farkı %" + Tr.SayiKisa(tartYuzde, 2));
-            if (onayli.Count > 0)
+            var onayGereken = new List<string>();
+            if (s.Metin("risk_kontrol") == "limit_asimi") onayGereken.Add("kredi limiti aşımı (risk " + Tr.ParaBicim(toplamAlinacak, "₺") + " > " + Tr.ParaBicim(limit, "₺") + ")");
+            if (s.Metin("fiyat_kontrol") == "maliyet_alti") onayGereken.Add("maliyet altı fiyat: " + string.Join(", ", sorunluFiyatlar));
+            if (s.Metin("tarti_onay") == "tolerans_disi") onayGereken.Add("tartı farkı %" + Tr.SayiKisa(tartYuzde, 2));
+            if (onayGereken.Count > 0)
             {
-                if (!Yonetici(app)) throw new Hata("Sevkiyat yönetici onayı bekliyor: " + string.Join("; ", onayli) + ".");
-                if (Metin(s["onay_gerekcesi"]).Length == 0) throw new Hata("Onay gerektiren durum var (" + string.Join("; ", onayli) + "); onay gerekçesini yazın.");
+                if (!Yonetici(app)) throw new Hata("Sevkiyat yönetici onayı bekliyor: " + string.Join("; ", onayGereken) + ".");
+                if (Metin(s["onay_gerekcesi"]).Length == 0) throw new Hata("Onay gerektiren durum var (" + string.Join("; ", onayGereken) + "); onay gerekçesini yazın.");
                 // Onay, yalnızca o an ihlalde olan kontrolleri onaylı yapar.
                 foreach (var (alan, kod) in new[] { ("risk_kontrol", "limit_asimi"), ("fiyat_kontrol", "maliyet_alti"), ("tarti_onay", "tolerans_disi") })
                     if (s.Metin(alan) == kod) s[alan] = "onaylandi";
@@ -2037,8 +2036,8 @@ public static class Rp
     /// <summary>Üretim partisi kaydından önce: durum geçişleri, hesap, ambar seçimi ve lot serbest bırakma kontrolleri.</summary>
     public static Kayit UretimOnce(Kayit u, Kayit? eski, Uygulama app, List<Kayit>? gelen)
     {
-        var once = eski?.Id ?? 0L;
-        var kalemler = gelen ?? (once != 0 ? app.Kalemler("uretim_partisi", once) : new List<Kayit>());
+        var eskiId = eski?.Id ?? 0L;
+        var kalemler = gelen ?? (eskiId != 0 ? app.Kalemler("uretim_partisi", eskiId) : new List<Kayit>());
         var durum = u.MetinVeyaNull("durum") ?? "devam";
         var eskiDurum = eski?.MetinVeyaNull("durum");
         // Tamamlanmış partide durum ileri geçebilir, ama çıktı miktarları stoğa girdiği için
@@ -2047,7 +2046,7 @@ public static class Rp
         {
             if (durum == "devam") throw new Hata("Tamamlanmış parti yeniden üretime alınamaz.");
             var yeni = CiktiOzeti(kalemler);
-            var kayitli = CiktiOzeti(app.Kalemler("uretim_partisi", once));
+            var kayitli = CiktiOzeti(app.Kalemler("uretim_partisi", eskiId));
             if (yeni.Count != kayitli.Count || yeni.Any(kv => !kayitli.TryGetValue(kv.Key, out var x) || x != kv.Value))
                 throw new Hata("Tamamlanmış partinin çıktıları stoğa girdi; çıktı miktarları değiştirilemez.");
         }
