@@ -66,8 +66,8 @@ public static class KantarSayfasi
         };
         // Each lab value comes from the page parameters, otherwise from its default in
         // SimulasyonOrnekleri.
-        foreach (var (alan, vars) in SimulasyonOrnekleri)
-            k[alan] = Rp.Sayi(b.Al(alan)) ?? vars;
+        foreach (var (alan, varsayilan) in SimulasyonOrnekleri)
+            k[alan] = Rp.Sayi(b.Al(alan)) ?? varsayilan;
         return k;
     }
 
@@ -206,8 +206,8 @@ public static class KantarSayfasi
         {
             if (KayitIslemleri.Dene(app, () =>
             {
-                var k = Rp.Metin(kaynak.Deger);
-                var ta = Rp.Metin(tarti.Deger);
+                var kaynakTur = Rp.Metin(kaynak.Deger);
+                var tartiKaynak = Rp.Metin(tarti.Deger);
                 var carid = Cevir.Tam(cari.Deger);
                 var urunid = Cevir.Tam(urun.Deger);
                 var id = app.Kaydet("kabul", new Kayit
@@ -215,15 +215,15 @@ public static class KantarSayfasi
                     ["tarih_saat"] = Tr.Simdi(),
                     ["plaka"] = Rp.Metin(plaka.Deger),
                     ["cari_id"] = carid != 0 ? carid : null,
-                    ["kaynak_tur"] = k.Length > 0 ? k : "ciftci",
+                    ["kaynak_tur"] = kaynakTur.Length > 0 ? kaynakTur : "ciftci",
                     ["urun_id"] = urunid != 0 ? urunid : null,
                     ["dolu_tarti_kg"] = dolu.Deger,
-                    ["tarti_kaynak"] = ta.Length > 0 ? ta : "elle",
+                    ["tarti_kaynak"] = tartiKaynak.Length > 0 ? tartiKaynak : "elle",
                     ["sofor_ad"] = Rp.Metin(sofor.Deger),
                     ["durum"] = "kantarda"
                 });
-                var k2 = app.Bul("kabul", id);
-                app.Bildir("basari", "Dolu tartım alındı: " + k2?.Metin("no") + " · numune no " + k2?.Metin("numune_no") +
+                var kabul = app.Bul("kabul", id);
+                app.Bildir("basari", "Dolu tartım alındı: " + kabul?.Metin("no") + " · numune no " + kabul?.Metin("numune_no") +
                     ". Numune laboratuvara.");
                 KayitIslemleri.Duyur("kabul", id);
             })) b.Yenile();

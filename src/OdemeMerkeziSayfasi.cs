@@ -49,11 +49,11 @@ public static class OdemeMerkeziSayfasi
 			// The preview prices a copy of the delivery merged with the chosen price, so nothing
 			// is saved. With no price selected (id 0) there is no new calculation and the cost
 			// difference is zero.
-			var deger = fiyatId == 0 ? null : KabulHesapla(app, k.Kopya().Birlestir(new Kayit { ["alim_fiyati_id"] = fiyatId }));
+			var yeni = fiyatId == 0 ? null : KabulHesapla(app, k.Kopya().Birlestir(new Kayit { ["alim_fiyati_id"] = fiyatId }));
 			// Difference per ton times tonnes. Example: new cost 10 200 vs provisional 10 000 per
 			// ton on 25 000 kg net gives 200 × 25 = 5 000.
-			var fark = deger is null ? 0 : (deger.BirimMaliyetTon - k.Ondalik("birim_maliyet_ton")) * k.Ondalik("net_urun_kg") / 1000;
-			sonuc.Add(new(k, deger, fark));
+			var fark = yeni is null ? 0 : (yeni.BirimMaliyetTon - k.Ondalik("birim_maliyet_ton")) * k.Ondalik("net_urun_kg") / 1000;
+			sonuc.Add(new(k, yeni, fark));
 		}
 		return sonuc;
 	}
@@ -168,9 +168,9 @@ public static class OdemeMerkeziSayfasi
 			var kalemler = app.Kalemler("mustahsil_makbuz", m.Id);
 			decimal miktar = 0;
 			var urunler = new List<string>();
-			foreach (var kk in kalemler)
+			foreach (var kalem in kalemler)
 			{
-				var kabul = app.Bul("kabul", kk.Tam("kabul_id"));
+				var kabul = app.Bul("kabul", kalem.Tam("kabul_id"));
 				// Missing deliveries add zero kg, which lowers the quantity and raises the derived
 				// unit price.
 				miktar += kabul?.Ondalik("odenecek_kg") ?? 0;

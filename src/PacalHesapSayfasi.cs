@@ -95,10 +95,10 @@ public static class PacalHesapSayfasi
             {
                 // A target side with no column, or an empty value on the product card, counts as
                 // no limit; a line appears only when at least one side is set.
-                var a = enAz == null ? null : Sayi(urun[enAz]); var z = enCok == null ? null : Sayi(urun[enCok]);
-                if (a != null || z != null)
-                    hedefler.Add(etiket + " " + (a != null ? "≥ " + Tr.SayiKisa(a) : string.Empty)
-                        + (a != null && z != null ? ", " : string.Empty) + (z != null ? "≤ " + Tr.SayiKisa(z) : string.Empty));
+                var enAzDeger = enAz == null ? null : Sayi(urun[enAz]); var enCokDeger = enCok == null ? null : Sayi(urun[enCok]);
+                if (enAzDeger != null || enCokDeger != null)
+                    hedefler.Add(etiket + " " + (enAzDeger != null ? "≥ " + Tr.SayiKisa(enAzDeger) : string.Empty)
+                        + (enAzDeger != null && enCokDeger != null ? ", " : string.Empty) + (enCokDeger != null ? "≤ " + Tr.SayiKisa(enCokDeger) : string.Empty));
             }
         var hesap = Ui.Buton("En ucuz paçalı bul", "ana", "hesap", () =>
         {
@@ -111,11 +111,11 @@ public static class PacalHesapSayfasi
             b.Parametreler["silo"] = string.Join(",", kutular.Where(x => x.Kutu.IsChecked == true && x.Kutu.IsEnabled).Select(x => x.Id.ToString(Bicim.Kultur)));
             b.Yenile();
         });
-        var siloBolumu = silolar.Children.Count > 0 ? (UIElement)silolar : Ui.Bos("Hububat silosu tanımlı değil.", "depo");
-        var cubuk = Ui.Dikey(10, Ui.Form((urunSec, AlanGenisligi.Yarim), (toplamKutu, AlanGenisligi.Ceyrek)),
+        var siloBolumu = silolar.Children.Count > 0 ? silolar : Ui.Bos("Hububat silosu tanımlı değil.", "depo");
+        var govde = Ui.Dikey(10, Ui.Form((urunSec, AlanGenisligi.Yarim), (toplamKutu, AlanGenisligi.Ceyrek)),
             Ui.Yazi("Hedefler (ürün kartından): " + (hedefler.Count > 0 ? string.Join(" · ", hedefler) : "tanımlı değil"), gri: true, boyut: 13),
             siloBolumu, Ui.Ipucu("En çok 5 silo seçin; fumigasyon kilitli ve boş silolar seçilemez."), Ui.Yatay(8, hesap));
-        var kart = Ui.Kart(cubuk, "Hedef ve silolar");
+        var kart = Ui.Kart(govde, "Hedef ve silolar");
 
         var icerik = Ui.Dikey(16, kart);
         if (secili.Count > 0)
@@ -168,7 +168,7 @@ public static class PacalHesapSayfasi
         // moisture up to a 16 percent target; for bulgur or an unknown product it stays zero and
         // the row shows a dash.
         decimal su = urun?.Metin("grup") == "un" ? TavSuyu(toplam, oneri["nem"], tavNem) : 0m;
-        var cubuk = Ui.Dikey(10, Ui.ZenginYazi(oranParcalari.ToArray()), Ui.TanimListesi(new[]
+        var govde = Ui.Dikey(10, Ui.ZenginYazi(oranParcalari.ToArray()), Ui.TanimListesi(new[]
         {
             new KeyValuePair<string, object>("Ton maliyeti", Ui.Kalin(Tr.ParaBicim(oneri.MaliyetTon, "₺"))),
             new KeyValuePair<string, object>("Protein / gluten", Tr.SayiKisa(oneri["protein"].GetValueOrDefault()) + " / " + Tr.SayiKisa(oneri["yas_gluten"].GetValueOrDefault(), 1)),
@@ -176,7 +176,7 @@ public static class PacalHesapSayfasi
             new KeyValuePair<string, object>("FN (sıvılaşma) / süne", Tr.SayiKisa(oneri["dusme_sayisi"].GetValueOrDefault(), 0) + " / " + Tr.SayiKisa(oneri["sune"].GetValueOrDefault(), 2)),
             new KeyValuePair<string, object>("Tav (hedef %" + tavNem + ")", su > 0 ? Tr.SayiBicim(su, 0) + " litre su (nem " + Tr.SayiKisa(oneri["nem"].GetValueOrDefault(), 2) + ")" : "—"),
         }, 1));
-        if (oneri.Sapma.Count > 0) cubuk.Children.Add(Ui.Uyari("Hedef dışı: " + string.Join("; ", oneri.Sapma), "hata"));
+        if (oneri.Sapma.Count > 0) govde.Children.Add(Ui.Uyari("Hedef dışı: " + string.Join("; ", oneri.Sapma), "hata"));
 
         // Üretim rolündekiler öneriyi taslak paçal olarak kaydedebilir.
         if (Rol(app, "uretim"))
@@ -186,7 +186,7 @@ public static class PacalHesapSayfasi
             var siloIdler = sonuc.Silolar.Select(s => s.Id).ToList();
             var oranListesi = oneri.Oranlar.ToList();
             // Only the first suggestion gets the primary button style.
-            cubuk.Children.Add(Ui.Yatay(8, Ui.Buton("Taslak paçal olarak kaydet", sira == 1 ? "ana" : "ikincil", "kaydet",
+            govde.Children.Add(Ui.Yatay(8, Ui.Buton("Taslak paçal olarak kaydet", sira == 1 ? "ana" : "ikincil", "kaydet",
                 () =>
                 {
                     long id = 0;
@@ -201,7 +201,7 @@ public static class PacalHesapSayfasi
                 })));
         }
 
-        return Ui.Kart(cubuk, sonuc.Uygun.Count > 0 ? sira + ". öneri" : "En yakın seçenek");
+        return Ui.Kart(govde, sonuc.Uygun.Count > 0 ? sira + ". öneri" : "En yakın seçenek");
     }
 
     // Geçmiş paçallarda tahmin/gerçekleşen karşılaştırması.
@@ -209,9 +209,9 @@ public static class PacalHesapSayfasi
     {
         // Only the 8 most recent applied blends are compared, since only applied blends have
         // production batches.
-        var paclar = app.Listele("pacal", new Kosul { ["durum"] = "uygulandi" }, "tarih DESC", 8);
+        var pacallar = app.Listele("pacal", new Kosul { ["durum"] = "uygulandi" }, "tarih DESC", 8);
         var satirlar = new List<object[]>();
-        foreach (var p in paclar)
+        foreach (var p in pacallar)
         {
             // Real protein, FN and yield come from production batches of this blend, averaged;
             // batches with no product protein are left out, so a blend whose batches all lack it
@@ -231,6 +231,6 @@ public static class PacalHesapSayfasi
             });
         }
         return Ui.Tablo(new[] { new TabloSutunu("Paçal"), new TabloSutunu("Hedef ürün", false, "2*"), new TabloSutunu("Tahmini protein", true), new TabloSutunu("Mamul protein", true), new TabloSutunu("Sapma"), new TabloSutunu("FN tahmin / mamul"), new TabloSutunu("Randıman", true) },
-            satirlar, null, i => Gezgin.Ac("pacal", paclar[i].Id), bosMetin: "Uygulanmış paçal yok.");
+            satirlar, null, i => Gezgin.Ac("pacal", pacallar[i].Id), bosMetin: "Uygulanmış paçal yok.");
     }
 }

@@ -42,10 +42,10 @@ public sealed class RandimanProSektoru : ArayuzSektoru
 
     public override void Davranislar(Davranis d)
     {
-        // === 1. Sanal sütunlar ve detay blokları ===
+        // === Sanal sütunlar ve detay blokları ===
         d.Sanal("cari", "bakiye", (k, app) => Rp.ParaGorur(app) ? Rp.CariBakiye(app, k.Id) : null);
         d.Sanal("cari", "emanet_kg", (k, app) => Rp.EmanetKg(app, k.Id));
-        d.DetayEk("cari", (k, app) => (object)RpArayuz.CariOzeti(k, app));
+        d.DetayEk("cari", (k, app) => RpArayuz.CariOzeti(k, app));
         d.SatirRengi("cari", (k, app) => Cevir.Bos(k["aktif"]) ? "gri" : null);
 
         // Hububat stoğu silodan, hazır ürün stok hareketlerinden okunur.
@@ -57,7 +57,7 @@ public sealed class RandimanProSektoru : ArayuzSektoru
         // with zero or negative capacity shows 0 and never divides.
         d.Sanal("silo", "doluluk", (k, app) => k.Ondalik("kapasite_ton") > 0
             ? Rp.Yuvarla((k.Ondalik("stok_kg") / (k.Ondalik("kapasite_ton") * 1000m)) * 100m, 1) : 0m);
-        d.DetayEk("silo", (k, app) => (object)RpArayuz.SiloDetay(k, app));
+        d.DetayEk("silo", (k, app) => RpArayuz.SiloDetay(k, app));
         d.SilOnce("silo", (k, app) => Rp.SiloSilOnce(k, app));
         // A fumigation lock takes precedence over maintenance when both apply to a silo.
         d.SatirRengi("silo", (k, app) => Rp.FumigasyonKilitli(k) ? "sari" : (k.Metin("durum") == "bakimda" ? "kirmizi" : null));
@@ -68,11 +68,11 @@ public sealed class RandimanProSektoru : ArayuzSektoru
         d.KaydetSonra("alim_fiyati", (f, eski, app, kalemler) => Rp.FiyatSonra(f, app));
         d.SatirRengi("alim_fiyati", (k, app) => k.Metin("durum") == "kapandi" ? "gri" : null);
 
-        // === 2. Kantar ve kabul ===
+        // === Kantar ve kabul ===
         d.KaydetOnce("kabul", (k, eski, app, kalemler) => Rp.KabulOnce(k, eski, app));
         d.KaydetSonra("kabul", (k, eski, app, kalemler) => Rp.KabulSonra(k, eski, app));
         d.SilOnce("kabul", (k, app) => Rp.KabulSilOnce(k, app));
-        d.DetayEk("kabul", (k, app) => (object)RpArayuz.KabulDetay(k, app));
+        d.DetayEk("kabul", (k, app) => RpArayuz.KabulDetay(k, app));
         // Order decides the colour when several states hold: rejection wins over cancellation,
         // which wins over waiting on the scale, which wins over awaiting a price.
         d.SatirRengi("kabul", (k, app) => k.Metin("karar") == "ret" ? "kirmizi"
@@ -80,7 +80,7 @@ public sealed class RandimanProSektoru : ArayuzSektoru
             : k.Metin("durum") == "kantarda" ? "sari"
             : k.Metin("karar") == "fiyat_bekliyor" ? "mavi" : null);
 
-        // === 3. Stok defteri: kayıtlar değiştirilemez, düzeltme ters hareketle yapılır ===
+        // === Stok defteri: kayıtlar değiştirilemez, düzeltme ters hareketle yapılır ===
         d.KaydetOnce("stok_hareket", (k, eski, app, kalemler) =>
             eski is not null ? throw new Hata("Stok defteri kayıtları değiştirilemez; düzeltme ters hareketle yapılır.") : k);
         // Silo totals are recomputed from the ledger after every new movement, so the silo row
@@ -90,30 +90,30 @@ public sealed class RandimanProSektoru : ArayuzSektoru
         // corrections stand out in the ledger.
         d.SatirRengi("stok_hareket", (k, app) => k.Ondalik("miktar_kg") < 0m ? "sari" : null);
 
-        // === 4. Paçal / randıman ve üretim partisi ===
+        // === Paçal / randıman ve üretim partisi ===
         d.KaydetOnce("pacal", (p, eski, app, kalemler) => Rp.PacalOnce(p, eski, app, kalemler));
         d.KaydetSonra("pacal", (p, eski, app, kalemler) => Rp.PacalSonra(p, eski, app));
         d.SilOnce("pacal", (p, app) => Rp.PacalSilOnce(p));
-        d.DetayEk("pacal", (p, app) => (object)RpArayuz.PacalDetay(p, app));
+        d.DetayEk("pacal", (p, app) => RpArayuz.PacalDetay(p, app));
         d.SatirRengi("pacal", (k, app) => k.Metin("hedef_uyum") == "sapma_var" ? "kirmizi"
             : k.Metin("durum") == "iptal" ? "gri" : null);
 
         d.KaydetOnce("uretim_partisi", (u, eski, app, kalemler) => Rp.UretimOnce(u, eski, app, kalemler));
         d.KaydetSonra("uretim_partisi", (u, eski, app, kalemler) => Rp.UretimSonra(u, eski, app));
         d.SilOnce("uretim_partisi", (u, app) => Rp.UretimSilOnce(u));
-        d.DetayEk("uretim_partisi", (u, app) => (object)RpArayuz.UretimDetay(u, app));
+        d.DetayEk("uretim_partisi", (u, app) => RpArayuz.UretimDetay(u, app));
         // A loss warning or a rejected lot shows red regardless of any other state; quarantine
         // shows yellow only when neither holds.
         d.SatirRengi("uretim_partisi", (k, app) => k.Bool("kayip_uyari") || k.Metin("durum") == "red" ? "kirmizi"
             : k.Metin("durum") == "karantina" ? "sari" : null);
 
-        // === 5. İrsaliye, müstahsil hakedişi, cari ===
+        // === İrsaliye, müstahsil hakedişi, cari ===
         // Yeni fişte satış KDV'si ayardan gelir; girilmiş oran ezilmez.
         d.Varsayilan("sevkiyat", "kdv_orani", app => Rp.Ayar(app, "satis_kdv", 1m));
         d.KaydetOnce("sevkiyat", (k, eski, app, kalemler) => Rp.SevkiyatOnce(k, eski, app, kalemler));
         d.KaydetSonra("sevkiyat", (k, eski, app, kalemler) => Rp.SevkiyatSonra(k, app));
         d.SilOnce("sevkiyat", (k, app) => Rp.SevkiyatSilOnce(k));
-        d.DetayEk("sevkiyat", (k, app) => (object)RpArayuz.SevkiyatDetay(k, app));
+        d.DetayEk("sevkiyat", (k, app) => RpArayuz.SevkiyatDetay(k, app));
         // Any one of credit limit exceeded, price below cost or weight outside tolerance marks the
         // shipment red, ahead of the cancelled and preparing states.
         d.SatirRengi("sevkiyat", (k, app) => k.Metin("risk_kontrol") == "limit_asimi" || k.Metin("fiyat_kontrol") == "maliyet_alti"
@@ -142,7 +142,7 @@ public sealed class RandimanProSektoru : ArayuzSektoru
         d.KaydetOnce("tesis_takip", (k, eski, app, kalemler) => Rp.TesisOnce(k, eski));
         d.KaydetSonra("tesis_takip", (k, eski, app, kalemler) => Rp.TesisSonra(k, app));
 
-        // === 6. Panolar, raporlar ve belgeler ===
+        // === Panolar, raporlar ve belgeler ===
         d.PanoOzel(5, app => RpArayuz.PanoSilolar(app));
         d.PanoOzel(7, app => RpArayuz.PanoRandiman(app));
         d.Rapor("koy-kalite", RpRaporlar.KoyKalite);
@@ -153,7 +153,7 @@ public sealed class RandimanProSektoru : ArayuzSektoru
         d.BelgeYaz("kabul-fisi", RpBelgeler.KabulFisi);
         d.BelgeYaz("hakedis-dokumu", RpBelgeler.HakedisDokumu);
 
-        // === 7. Özel ekranlar ===
+        // === Özel ekranlar ===
         d.Sayfa("kantar", KantarSayfasi.Ciz);
         d.Sayfa("silo-panosu", SiloPanosuSayfasi.Ciz);
         d.Sayfa("pacal-hesap", PacalHesapSayfasi.Ciz);
@@ -167,7 +167,7 @@ public sealed class RandimanProSektoru : ArayuzSektoru
     /// <summary>Ekran senaryoları: belirli kayıtlarla açılan sayfa, rapor ve liste görünümleri.</summary>
     public override IEnumerable<EkranSenaryosu> EkranSenaryolari(Uygulama app)
     {
-        // 1) Silo panosu: S-01 ya da ilk hububat silosu, sayım değeriyle açılır.
+        // Silo panosu: S-01 ya da ilk hububat silosu, sayım değeriyle açılır.
         var silo = app.Listele("silo", new() { ["kod"] = "S-01" }, limit: 1).FirstOrDefault()
                    ?? app.Listele("silo", new() { ["tip"] = "hububat_silosu" }, sira: "sira ASC", limit: 1).FirstOrDefault();
         // With neither S-01 nor any grain silo present, this scenario is skipped.
@@ -175,7 +175,7 @@ public sealed class RandimanProSektoru : ArayuzSektoru
             yield return new EkranSenaryosu("sayfa-silo-panosu-sayim", "s:silo-panosu",
                 new { silo = silo.Id, bosluk = "6.5" });
 
-        // 2) Paçal hesap önerisi: UN550-50 için S-01, S-02, S-03 siloları ve 300 ton hedef;
+        // Paçal hesap önerisi: UN550-50 için S-01, S-02, S-03 siloları ve 300 ton hedef;
         //    silo kimlikleri değişmez kültürle metne çevrilir.
         var un = app.Listele("urun", new() { ["kod"] = "UN550-50" }, limit: 1).FirstOrDefault();
         // Silos are sorted by code so the list always reads S-01, S-02, S-03. Invariant culture
@@ -188,7 +188,7 @@ public sealed class RandimanProSektoru : ArayuzSektoru
             yield return new EkranSenaryosu("sayfa-pacal-hesap-oneri", "s:pacal-hesap",
                 new { urun = un.Id, toplam = "300000", silo = string.Join(",", siloIdleri) });
 
-        // 3) Ödeme merkezi: fiyat, hakediş ve e-müstahsil sekmeleri.
+        // Ödeme merkezi: fiyat, hakediş ve e-müstahsil sekmeleri.
         var bugday = app.Listele("urun", new() { ["kod"] = "BGD-DRM" }, limit: 1).FirstOrDefault();
         if (bugday is not null)
             yield return new EkranSenaryosu("sayfa-odeme-merkezi-fiyat", "s:odeme-merkezi",
@@ -200,7 +200,7 @@ public sealed class RandimanProSektoru : ArayuzSektoru
         yield return new EkranSenaryosu("sayfa-odeme-merkezi-emustahsil", "s:odeme-merkezi",
             new { sekme = "emustahsil" });
 
-        // 4) Sevk edilmiş ilk lotun izlenebilirlik raporu.
+        // Sevk edilmiş ilk lotun izlenebilirlik raporu.
         var lot = app.Db.DegerMetin(
             "SELECT uk.`lot_no` FROM `sevkiyat_kalem` sk "
             + "JOIN `sevkiyat` s ON s.`id` = sk.`sevkiyat_id` "
@@ -211,14 +211,14 @@ public sealed class RandimanProSektoru : ArayuzSektoru
             yield return new EkranSenaryosu("rapor-lot-izlenebilirlik-lot", "r:lot-izlenebilirlik",
                 new { lot = lot });
 
-        // 5) Kantarda bekleyen en eski kabul.
+        // Kantarda bekleyen en eski kabul.
         var kuyruk = app.Listele("kabul", new() { ["durum"] = "kantarda" }, sira: "tarih_saat ASC", limit: 1).FirstOrDefault();
         // The queue scenario opens the record that has waited longest on the scale, because
         // entries are sorted by time ascending.
         if (kuyruk is not null)
             yield return new EkranSenaryosu("liste-kabul-kantarda", "v:kabul", kuyruk.Id);
 
-        // 6) En son biten serbest üretim partisi.
+        // En son biten serbest üretim partisi.
         var parti = app.Listele("uretim_partisi", new() { ["durum"] = "serbest" }, "bitis DESC", limit: 1).FirstOrDefault();
         // Sorting by end time descending picks the most recently finished released lot.
         if (parti is not null)

@@ -66,7 +66,7 @@ public static class RpBelgeler
             // Other parameters print with up to two decimals and their unit.
             analiz.Add((ad, alan == "canli_bocek" ? (Cevir.Tam(v) != 0 ? "Var" : "Yok") : Tr.SayiKisa(Cevir.Ondalik(v), 2) + " " + birim));
         }
-        var dokum = hs.Satirlar.Select(r => (IReadOnlyList<string>)new[] { r.Ad, Tr.SayiKisa(r.Deger, 2), r.Bant, r.Metin }).ToList();
+        var dokum = hs.Satirlar.Select(r => new[] { r.Ad, Tr.SayiKisa(r.Deger, 2), r.Bant, r.Metin }).ToList();
 
         b.IkiSutun(
             sol => sol.Kutu("Analiz sonuçları", x => { if (analiz.Count > 0) x.TanimTablosu(analiz); else x.Paragraf("Analiz girilmedi."); }),
@@ -74,10 +74,10 @@ public static class RpBelgeler
 
         if (ret)
         {
-            var g = k.Metin("karar_gerekcesi");
+            var gerekce = k.Metin("karar_gerekcesi");
             // An explicit decision reason typed on the record takes precedence; only when it is
             // empty are the reasons collected by KabulHesapla listed, comma-separated.
-            b.Not("**Ret gerekçesi:** " + K(g.Length > 0 ? g : string.Join(", ", hs.Ret)) +
+            b.Not("**Ret gerekçesi:** " + K(gerekce.Length > 0 ? gerekce : string.Join(", ", hs.Ret)) +
                   ". Ret edilen mal için stok ve cari kaydı yapılmamıştır.");
         }
         else

@@ -22,13 +22,13 @@ public static class RpRaporlar
     // Köy performansı: seçilen sezonda alım yapılan her köy nasıl karşıladı (ağırlıklı ort.).
     public static object KoyKalite(Uygulama app, SayfaBaglami b)
     {
-        int simdi = Saat.Simdi.Year;
+        int buYil = Saat.Simdi.Year;
         int yil = Cevir.SayisalMi(b.Al("yil")) ? (int)Cevir.Tam(b.Al("yil")) : 0;
         // A missing, non-numeric or out-of-range year falls back to the current calendar year.
-        if (yil < 2000 || yil > 2100) yil = simdi;
+        if (yil < 2000 || yil > 2100) yil = buYil;
         // Eight seasons, newest first, starting one year ahead of the clock; with the clock in
         // 2025 this gives 2026 down to 2019.
-        var yillar = Enumerable.Range(0, 8).Select(i => simdi + 1 - i).ToList();
+        var yillar = Enumerable.Range(0, 8).Select(i => buYil + 1 - i).ToList();
         // A year from the parameter that falls outside the eight offered seasons is appended, so
         // the selector always holds the shown year.
         if (!yillar.Contains(yil)) yillar.Add(yil);
@@ -39,7 +39,7 @@ public static class RpRaporlar
         { b.Parametreler["yil"] = yilSec.SeciliDeger; b.Yenile(); });
         kosFiltre.VerticalAlignment = System.Windows.VerticalAlignment.Bottom;
 
-        List<object[]> tr = Rp.KoyKalite(app, yil).Select(x => new object[]
+        List<object[]> satirlar = Rp.KoyKalite(app, yil).Select(x => new object[]
         {
             x.Yer,
             (x.Bu?.Adet ?? 0).ToString(Inv), Tr.SayiBicim(((x.Bu?.Kg ?? 0m) / 1000m), 1),
@@ -53,7 +53,7 @@ public static class RpRaporlar
             new TabloSutunu("Araç", true), new TabloSutunu("Ton", true),
             new TabloSutunu("Protein", true), new TabloSutunu("HL", true), new TabloSutunu("Nem", true), new TabloSutunu("Süne", true), new TabloSutunu("Gluten", true),
             new TabloSutunu("Geçen sezon protein / ton", true)
-        }, tr, bosMetin: "Bu sezonda tamamlanmış kabul yok.");
+        }, satirlar, bosMetin: "Bu sezonda tamamlanmış kabul yok.");
 
         return Ui.Dikey(16,
             Ui.Kart(Ui.Yatay(10, yilSec, kosFiltre)),
@@ -159,7 +159,7 @@ public static class RpRaporlar
         Button geriExcel = Ui.Buton("Geri çağırma listesi (Excel)", "hayalet", "indir", () =>
             DisaAktar.Tablo(app, "geri-cagirma-" + lotNo, "Geri çağırma",
                 new[] { "Sevkiyat", "Tarih", "Müşteri", "Telefon", "İlçe / il", "Çuval", "Kg" },
-                s.Ileri.Select(x => (IReadOnlyList<object>)new object[]
+                s.Ileri.Select(x => new object[]
                 {
                     x.sevkiyat.Metin("no"), Tr.TarihSaatBicim(x.sevkiyat["tarih_saat"]), x.musteri?.Metin("unvan"),
                     Tr.TelefonBicim(x.musteri?.Metin("telefon")),

@@ -43,14 +43,14 @@ namespace RandimanPro
                 if (s.Metin("tip") == "hububat_silosu")
                 {
                     hububatToplam += s.Ondalik("stok_kg");
-                    string k = s.Metin("kalite_grubu");
+                    string kaliteGrubu = s.Metin("kalite_grubu");
                     // A grain silo with no quality group is counted under "karisik", so its stock
                     // still shows in the breakdown.
-                    if (k.Length == 0) k = "karisik";
-                    int idx = grup.FindIndex(x => x.kalite == k);
+                    if (kaliteGrubu.Length == 0) kaliteGrubu = "karisik";
+                    int idx = grup.FindIndex(x => x.kalite == kaliteGrubu);
                     // Kilograms are added up per quality group, with one entry per group in the
                     // order the groups are first met.
-                    if (idx < 0) grup.Add((k, s.Ondalik("stok_kg"))); else grup[idx] = (k, grup[idx].kg + s.Ondalik("stok_kg"));
+                    if (idx < 0) grup.Add((kaliteGrubu, s.Ondalik("stok_kg"))); else grup[idx] = (kaliteGrubu, grup[idx].kg + s.Ondalik("stok_kg"));
                 }
                 // Fumigation locks are counted across all silos, not only grain silos.
                 if (Rp.FumigasyonKilitli(s)) fumigeli++;
