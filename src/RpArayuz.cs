@@ -149,7 +149,7 @@ public static class RpArayuz
         if (tikla is not null)
         {
             Ui.Tiklanabilir(kutu, tikla, "AccentBrush");
-            // Ui.Tiklanabilir probably swaps the border brush on hover. When that is so, this
+            // Ui.Tiklanabilir swaps the border brush on hover; this
             // handler puts the accent border back on mouse leave, so the selected card stays
             // marked.
             if (secili) kutu.MouseLeave += (_, _) => kutu.SetResourceReference(Border.BorderBrushProperty, "AccentBrush");
@@ -198,19 +198,16 @@ public static class RpArayuz
         var tupler = new WrapPanel();
         foreach (var s in silolar)
         {
-            // The id is copied into a local so each click handler captures its own silo and not
-            // the loop variable.
-            var id = s.Id;
-            tupler.Children.Add(SiloTupu(s, () => Gezgin.Sayfa("silo-panosu", new { silo = id }), kucuk: true));
+            tupler.Children.Add(SiloTupu(s, () => Gezgin.Sayfa("silo-panosu", new { silo = s.Id }), kucuk: true));
         }
         var gunluk = Rp.Ayar(app, "gunluk_ogutme_ton", 250m);
         // This converts kg to tonnes and divides by daily tonnes. Example: 2,000,000 kg at 250
         // t/day gives 2,000 / 250 = 8 days. A zero or negative setting gives 0 and avoids dividing
         // by zero.
-        var ay = gunluk > 0 ? toplamHububat / 1000m / gunluk : 0m;
+        var gunSayisi = gunluk > 0 ? toplamHububat / 1000m / gunluk : 0m;
         var baslik = ZenginYazi($"Hububat stoğu ", (Rp.Ton(toplamHububat), true),
             $" · günlük {Tr.SayiKisa(gunluk, 0)} t öğütmeyle yaklaşık ",
-            (Tr.SayiKisa(ay, 1) + " gün", true));
+            (Tr.SayiKisa(gunSayisi, 1) + " gün", true));
         return Dikey(10, baslik,
             YatayKaydirici(tupler));
     }
@@ -223,7 +220,7 @@ public static class RpArayuz
         var satirlar = new List<object[]>();
         foreach (var p in partiler)
         {
-            // The batch's own id is passed, which likely keeps it out of its line's 30-day
+            // The batch's own id is passed, which keeps it out of its line's 30-day
             // average.
             var ort = Rp.RandimanOrt30(app, p.Metin("hat"), p.Id);
             // The difference is in yield points. Example: a batch yield of 76.2 against an average
@@ -235,7 +232,7 @@ public static class RpArayuz
                 Ui.IkiSatir(p.Metin("parti_no"), Tr.TarihBicim(Rp.Gun(p["bitis"]))),
                 Ui.Rozet("%" + Tr.SayiKisa(p.Ondalik("randiman")), Rp.SapmaRenk(Rp.Sayi(p["randiman_sapma"])), true),
                 fark is decimal f ? (f >= 0 ? "+" : "") + Tr.SayiKisa(f) : "—",
-                p.Bool("kayip_uyari") ? Ui.Rozet(kayip, "kirmizi", true) : (object)kayip
+                p.Bool("kayip_uyari") ? Ui.Rozet(kayip, "kirmizi", true) : kayip
             });
         }
         // The row index maps straight back into "partiler", because each batch adds exactly one
@@ -302,7 +299,7 @@ public static class RpArayuz
         // Each quality parameter is read from the silo's "ort_" + name field. A missing average
         // shows "—".
         var kaliteTanim = Rp.Kalite.Select(p => (Rp.AnalizAdi(p), (object)(s["ort_" + p] is { } d
-            ? Tr.SayiKisa(d, 2) + " " + Rp.AnalizBirimi(p) : (object)"—"))).ToArray();
+            ? Tr.SayiKisa(d, 2) + " " + Rp.AnalizBirimi(p) : "—"))).ToArray();
         // In card mode all stats sit on one row, while the section layout wraps them two per row.
         var yigin = Dikey(12, Izgara(oge, kartli ? oge.Count : 2, 10), TanimListesi(kaliteTanim));
         var hareketler = app.Listele("stok_hareket", new Kosul { ["silo_id"] = s.Id }, "tarih_saat DESC, id DESC", limit: 8);

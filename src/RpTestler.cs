@@ -37,7 +37,7 @@ public static class RpTestler
     }
 
     /// <summary>Her test kendi çiftçi / ürün / siloları üzerinden yürür, böylece sayılar birbirine karışmaz.</summary>
-    private sealed record Temel(string E, long Skala, long Urun, long Cari, long Silo);
+    private sealed record Temel(string Ek, long Skala, long Urun, long Cari, long Silo);
 
     /// <summary>
     /// Builds a separate fixture for each test: a quality scale, a product, a purchase price, a
@@ -61,8 +61,8 @@ public static class RpTestler
             new Kayit { ["sira"] = 1, ["parametre"] = "protein", ["alt_sinir"] = 12.5m, ["ust_sinir"] = 16, ["etki"] = "prim_tl_ton", ["deger"] = 50, ["baz_deger"] = 12.5m, ["adim"] = 0.5m, ["yuvarlama"] = "taban", ["dusum_yontemi"] = "birebir" },
             new Kayit { ["sira"] = 1, ["parametre"] = "sune", ["alt_sinir"] = 3.5m, ["ust_sinir"] = null, ["etki"] = "ret", ["deger"] = 0, ["yuvarlama"] = "taban", ["dusum_yontemi"] = "birebir" },
         });
-        // The product's code carries the suffix. Test 5 rebuilds a lot number from a code in the
-        // same way.
+        // The product's code carries the suffix. The production batch test rebuilds a lot number
+        // from a code in the same way.
         long urun = app.Kaydet("urun", new Kayit
         {
             ["kod"] = $"TST-{e}", ["ad"] = $"Test buğdayı {e}", ["grup"] = "hububat", ["hububat_cinsi"] = "diger", ["aktif"] = 1,
@@ -80,8 +80,8 @@ public static class RpTestler
             ["nakliye_tl_ton"] = 0,
             ["durum"] = "yururlukte",
         });
-        // Default farmer: subject to stopaj and Bağ-Kur but not to the exchange. Test 4's zero
-        // borsa amount depends on borsa_tabi = 0.
+        // Default farmer: subject to stopaj and Bağ-Kur but not to the exchange. The settlement
+        // test's zero borsa amount depends on borsa_tabi = 0.
         var cari = new Kayit
         {
             ["unvan"] = $"Test çiftçi {e}", ["tur"] = "ciftci", ["stopaj_tabi"] = 1, ["bagkur_tabi"] = 1, ["borsa_tabi"] = 0, ["aktif"] = 1,
@@ -128,7 +128,7 @@ public static class RpTestler
         return app.Kaydet("kabul", k);
     }
 
-    // ---- 1. Skala, kesinti, prim ve fiyat ---------------------------------
+    // ---- Skala, kesinti, prim ve fiyat ---------------------------------
 
     public static void Kaydet(Davranis d)
     {
@@ -156,10 +156,10 @@ public static class RpTestler
                 "Karar \"kabul\" olmalı ve fiyat dökümü parametre satırlarını içermeli.");
 
             // Ret bandı: süne 4,2 (3,5 ve üzeri ret).
-            var analiz = Rp.KabulHesapla(app, new Kayit { ["urun_id"] = t.Urun, ["kaynak_tur"] = "ciftci", ["_net_kg"] = 20000, ["nem"] = 12, ["hektolitre"] = 78, ["sune"] = 4.2m });
+            var sonuc = Rp.KabulHesapla(app, new Kayit { ["urun_id"] = t.Urun, ["kaynak_tur"] = "ciftci", ["_net_kg"] = 20000, ["nem"] = 12, ["hektolitre"] = 78, ["sune"] = 4.2m });
             // KabulHesapla only prices the input and saves nothing. _net_kg stands in for the
             // weighed net.
-            app.Dogrula(analiz.Oneri == "ret", $"Süne 4,2 ret bandına düşmeli, öneri: {analiz.Oneri}");
+            app.Dogrula(sonuc.Oneri == "ret", $"Süne 4,2 ret bandına düşmeli, öneri: {sonuc.Oneri}");
 
             // Brüt 30.000 < boş 31.000 → negatif net, kayıt engellenmeli.
             string engel = Engel(() => KabulEt(app, t, 30000, 31000, new Kayit { ["nem"] = 12, ["hektolitre"] = 78 }));
@@ -168,14 +168,14 @@ public static class RpTestler
             app.Dogrula(engel != null, "Boş tartım dolu tartımdan büyükse kayıt engellenmeli.");
         });
 
-        // ---- 2. Silo ortalamalarının ağırlıklı hesabı + fumigasyon kilidi ----
+        // ---- Silo ortalamalarının ağırlıklı hesabı + fumigasyon kilidi ----
 
         d.Test("Silo ağırlıklı kalite ve maliyet ortalaması; fumigasyon kilidi çıkışı engeller", app =>
         {
             var t = TemelKur(app);
             long silo = app.Kaydet("silo", new Kayit
             {
-                ["kod"] = $"T2-{t.E}", ["ad"] = "Test silosu 2", ["tip"] = "hububat_silosu",
+                ["kod"] = $"T2-{t.Ek}", ["ad"] = "Test silosu 2", ["tip"] = "hububat_silosu",
                 ["kapasite_ton"] = 500, ["kalite_grubu"] = "karisik", ["durum"] = "aktif",
             });
             // Both intakes go into the second silo so that the fixture silo stays empty as the
@@ -204,27 +204,27 @@ public static class RpTestler
             app.Dogrula(System.Math.Abs(app.Bul("silo", silo).Ondalik("stok_kg") - 50000m) < 0.5m, "Engellenen transferden sonra stok değişmemeli.");
         });
 
-        // ---- 3. Paçal: FN sayısı, tav suyu ve en ucuz paçal araması ----
+        // ---- Paçal: FN sayısı, tav suyu ve en ucuz paçal araması ----
 
         d.Test("Paçal: FN sıvılaşma sayısıyla, tav suyu ve en ucuz paçal araması", app =>
         {
             var t = TemelKur(app);
-            long siloA = app.Kaydet("silo", new Kayit { ["kod"] = $"PA-{t.E}", ["ad"] = "Paçal A", ["tip"] = "hububat_silosu", ["kapasite_ton"] = 1000, ["kalite_grubu"] = "yuksek", ["durum"] = "aktif" });
-            long siloB = app.Kaydet("silo", new Kayit { ["kod"] = $"PB-{t.E}", ["ad"] = "Paçal B", ["tip"] = "hububat_silosu", ["kapasite_ton"] = 1000, ["kalite_grubu"] = "dusuk", ["durum"] = "aktif" });
+            long siloA = app.Kaydet("silo", new Kayit { ["kod"] = $"PA-{t.Ek}", ["ad"] = "Paçal A", ["tip"] = "hububat_silosu", ["kapasite_ton"] = 1000, ["kalite_grubu"] = "yuksek", ["durum"] = "aktif" });
+            long siloB = app.Kaydet("silo", new Kayit { ["kod"] = $"PB-{t.Ek}", ["ad"] = "Paçal B", ["tip"] = "hububat_silosu", ["kapasite_ton"] = 1000, ["kalite_grubu"] = "dusuk", ["durum"] = "aktif" });
             // Opening movements seed both silos with 300.000 kg each and known quality. This
             // avoids intake pricing altogether.
             Rp.HareketYaz(app, new Kayit { ["silo_id"] = siloA, ["tur"] = "acilis", ["miktar_kg"] = 300000, ["birim_maliyet_ton"] = 16000, ["nem"] = 11, ["protein"] = 14, ["dusme_sayisi"] = 250, ["hektolitre"] = 80 });
             Rp.HareketYaz(app, new Kayit { ["silo_id"] = siloB, ["tur"] = "acilis", ["miktar_kg"] = 300000, ["birim_maliyet_ton"] = 14000, ["nem"] = 11, ["protein"] = 11, ["dusme_sayisi"] = 400, ["hektolitre"] = 77 });
 
             // Eşit harman: düşme sayısı sıvılaşma sayısı üzerinden ortalanır.
-            var ortak = Rp.PacalTahmin(app, new[] { new Kayit { ["silo_id"] = siloA, ["oran_yuzde"] = 50 }, new Kayit { ["silo_id"] = siloB, ["oran_yuzde"] = 50 } });
+            var tahmin = Rp.PacalTahmin(app, new[] { new Kayit { ["silo_id"] = siloA, ["oran_yuzde"] = 50 }, new Kayit { ["silo_id"] = siloB, ["oran_yuzde"] = 50 } });
             // Falling number is blended through the liquefaction number 6000 / (FN − 50): A gives
             // 6000/200 = 30 and B gives 6000/350 ≈ 17,14. Their mean 23,57 maps back to 6000/23,57
             // + 50 ≈ 305.
-            app.Dogrula((decimal?)ortak["dusme_sayisi"] == 305m, $"FN: 6000 / ((30 + 17,14) / 2) + 50 ≈ 305 olmalı (doğrusal ortalama 325 olurdu), bulunan: {Cevir.Metin(ortak["dusme_sayisi"])}");
+            app.Dogrula(tahmin["dusme_sayisi"] == 305m, $"FN: 6000 / ((30 + 17,14) / 2) + 50 ≈ 305 olmalı (doğrusal ortalama 325 olurdu), bulunan: {Cevir.Metin(tahmin["dusme_sayisi"])}");
             // Protein and cost blend linearly: (14 + 11)/2 = 12,5 and (16.000 + 14.000)/2 =
             // 15.000.
-            app.Dogrula(System.Math.Abs(((decimal?)ortak["protein"]).GetValueOrDefault() - 12.5m) < 0.001m && System.Math.Abs(ortak.MaliyetTon - 15000m) < 0.01m, "Protein 12,5 ve maliyet 15.000 olmalı.");
+            app.Dogrula(System.Math.Abs(tahmin["protein"].GetValueOrDefault() - 12.5m) < 0.001m && System.Math.Abs(tahmin.MaliyetTon - 15000m) < 0.01m, "Protein 12,5 ve maliyet 15.000 olmalı.");
 
             // Tav suyu: %11'den %16'ya → 100.000 × 5 / (100 − 16) = 5.952 kg.
             app.Dogrula(System.Math.Abs(Rp.TavSuyu(100000m, 11m, 16m) - 5952.4m) < 0.05m, "Tav suyu 100.000 × 5 / 84 = 5.952 kg olmalı.");
@@ -233,7 +233,7 @@ public static class RpTestler
             // search.
             long hedef = app.Kaydet("urun", new Kayit
             {
-                ["kod"] = $"TUN-{t.E}", ["ad"] = "Test unu", ["grup"] = "un", ["ambalaj_kg"] = 50, ["hedef_protein_min"] = 12, ["aktif"] = 1,
+                ["kod"] = $"TUN-{t.Ek}", ["ad"] = "Test unu", ["grup"] = "un", ["ambalaj_kg"] = 50, ["hedef_protein_min"] = 12, ["aktif"] = 1,
             });
 
             // %35 A + %65 B → protein 0,35×14 + 0,65×11 = 12,05 ≥ 12 ve maliyet 14.700; hedefi tutan en ucuz harman budur.
@@ -270,7 +270,7 @@ public static class RpTestler
             app.Dogrula(engel != null, "Oran toplamı %100 olmayan paçal onaylanamamalı.");
         });
 
-        // ---- 4. Müstahsil hakedişi: stopaj, avans, cari etki ----
+        // ---- Müstahsil hakedişi: stopaj, avans, cari etki ----
 
         d.Test("Müstahsil hakedişi: stopaj, Bağ-Kur, borsa tescili, avans mahsubu ve cari etkisi", app =>
         {
@@ -314,7 +314,7 @@ public static class RpTestler
                 "Ödeme sonrası bakiye kapanmalı ve kabul \"ödendi\" olmalı.");
         });
 
-        // ---- 5. Randıman, görünmeyen kayıp, kül / nem hedefi, lot serbest bırakma, maliyet-altı sevk onayı ----
+        // ---- Randıman, görünmeyen kayıp, kül / nem hedefi, lot serbest bırakma, maliyet-altı sevk onayı ----
 
         d.Test("Üretim partisi: randıman, görünmeyen kayıp, lot serbest bırakma ve maliyet altı sevkiyat onayı", app =>
         {
@@ -322,14 +322,14 @@ public static class RpTestler
             // Mamul (50 kg'lık tip 550 un — kül TGK aralığı 0,50–0,60, nem ≤ %14,5) ve yan ürün (kepek).
             long un = app.Kaydet("urun", new Kayit
             {
-                ["kod"] = $"TUN5-{t.E}", ["ad"] = "Test Tip 550", ["grup"] = "un", ["ambalaj_kg"] = 50, ["bos_ambalaj_dara_kg"] = 0.15m,
+                ["kod"] = $"TUN5-{t.Ek}", ["ad"] = "Test Tip 550", ["grup"] = "un", ["ambalaj_kg"] = 50, ["bos_ambalaj_dara_kg"] = 0.15m,
                 ["raf_omru_gun"] = 180, ["hedef_randiman"] = 75, ["kul_min"] = 0.50m, ["kul_max"] = 0.60m, ["nem_max"] = 14.5m,
                 ["liste_fiyat_ton"] = 19800, ["bayi_fiyat_ton"] = 19200, ["aktif"] = 1,
             });
-            long kepek = app.Kaydet("urun", new Kayit { ["kod"] = $"TKP-{t.E}", ["ad"] = "Test kepek", ["grup"] = "yan_urun", ["ambalaj_kg"] = 40, ["liste_fiyat_ton"] = 8000, ["aktif"] = 1 });
+            long kepek = app.Kaydet("urun", new Kayit { ["kod"] = $"TKP-{t.Ek}", ["ad"] = "Test kepek", ["grup"] = "yan_urun", ["ambalaj_kg"] = 40, ["liste_fiyat_ton"] = 8000, ["aktif"] = 1 });
             // A finished-goods store that receives both outputs, so its stock is the sum of the
             // output weights.
-            long ambar = app.Kaydet("silo", new Kayit { ["kod"] = $"TA-{t.E}", ["ad"] = "Test ambarı", ["tip"] = "mamul_ambar", ["kapasite_ton"] = 1000, ["kalite_grubu"] = "mamul", ["durum"] = "aktif" });
+            long ambar = app.Kaydet("silo", new Kayit { ["kod"] = $"TA-{t.Ek}", ["ad"] = "Test ambarı", ["tip"] = "mamul_ambar", ["kapasite_ton"] = 1000, ["kalite_grubu"] = "mamul", ["durum"] = "aktif" });
 
             // Girdi 100.000 kg (temizleme firesi 1.000 ile birlikte): mamul 1.500 çuval × 50 = 75.000 kg, yan ürün 690 × 40 = 27.600 kg.
             // Randıman 75.000 / 99.000 = %75,76 ≈ hedef. Görünmeyen kayıp = 99.000 + 4.000 tav suyu − 102.600 = 400 kg.
@@ -359,7 +359,7 @@ public static class RpTestler
             var lot = app.Db.Satir("SELECT * FROM `uretim_kalem` WHERE `uretim_partisi_id` = ? AND `urun_id` = ?", p.Id, un);
             // A lot is created per output line, starts in quarantine like its batch, and gets the
             // number "parti_no-ürün kodu".
-            app.Dogrula(lot != null && lot.Metin("lot_no") == $"{p.Metin("parti_no")}-TUN5-{t.E}" && lot.Metin("lot_durum") == "karantina",
+            app.Dogrula(lot != null && lot.Metin("lot_no") == $"{p.Metin("parti_no")}-TUN5-{t.Ek}" && lot.Metin("lot_durum") == "karantina",
                 "Lot no parti no + ürün kodu olmalı ve lot karantinada olmalı.");
 
             // Analiz kül 0,65 → TGK aralığı dışında: serbest bırakılamaz.
@@ -374,19 +374,19 @@ public static class RpTestler
 
             // Maliyet altı fiyat + onay gerekçesi olmadan sevk engeli.
             app.Db.Guncelle("urun", new Kayit { ["birim_maliyet_ton"] = 18000 }, un);
-            var bayi = app.Kaydet("cari", new Kayit { ["unvan"] = $"Test bayi {t.E}", ["tur"] = "bayi", ["fiyat_grubu"] = "bayi", ["kredi_limiti"] = 0, ["aktif"] = 1 });
+            var bayi = app.Kaydet("cari", new Kayit { ["unvan"] = $"Test bayi {t.Ek}", ["tur"] = "bayi", ["fiyat_grubu"] = "bayi", ["kredi_limiti"] = 0, ["aktif"] = 1 });
             long lotId = lot.Id;
             // A local function builds a fresh line each time, so the two save attempts do not
             // share one record.
-            Kayit Kalemler() => new()
+            Kayit Kalem() => new()
             {
                 ["uretim_kalem_id"] = lotId, ["urun_id"] = un, ["cuval_adedi"] = 100, ["ambalaj_kg"] = 50, ["dokme_kg"] = 0, ["birim_fiyat_ton"] = 17000, ["iskonto_yuzde"] = 0,
             };
             // The same shipment without onay_gerekcesi must be refused.
-            string engelFiyat = Engel(() => app.Kaydet("sevkiyat", new Kayit { ["tarih_saat"] = Tr.Simdi(), ["cari_id"] = bayi, ["kdv_orani"] = 1, ["durum"] = "sevk_edildi" }, kalemler: new[] { Kalemler() }));
+            string engelFiyat = Engel(() => app.Kaydet("sevkiyat", new Kayit { ["tarih_saat"] = Tr.Simdi(), ["cari_id"] = bayi, ["kdv_orani"] = 1, ["durum"] = "sevk_edildi" }, kalemler: new[] { Kalem() }));
             app.Dogrula(engelFiyat != null, "Maliyet altı fiyatlı sevkiyat onay gerekçesi olmadan sevk edilememeli.");
             long sevk = app.Kaydet("sevkiyat", new Kayit { ["tarih_saat"] = Tr.Simdi(), ["cari_id"] = bayi, ["kdv_orani"] = 1, ["onay_gerekcesi"] = "Test kampanyası", ["durum"] = "sevk_edildi" },
-                kalemler: new[] { Kalemler() });
+                kalemler: new[] { Kalem() });
             var s = app.Bul("sevkiyat", sevk);
             // 100 bags × 50 kg = 5 t; 5 × 17.000 = 85.000, and 1 % VAT makes 85.850.
             app.Dogrula(s.Metin("fiyat_kontrol") == "onaylandi" && System.Math.Abs(s.Ondalik("genel_toplam") - 85850m) < 0.01m,
@@ -398,7 +398,7 @@ public static class RpTestler
                      && System.Math.Abs(Rp.LotKalan(app, lotId) - 70000m) < 0.5m, "Sevkiyat ambardan 5.000 kg düşmeli, lot kalanı 70.000 kg olmalı ve cariye 85.850 borç yazılmalı.");
         });
 
-        // ---- 6. Lot izleme (geri/ileri), paçal arama ekranı, ödeme merkezi ve EFT dosyaları ----
+        // ---- Lot izleme (geri/ileri), paçal arama ekranı, ödeme merkezi ve EFT dosyaları ----
 
         d.Test("Ekranlar: lot izleme (geri / ileri), paçal araması, ödeme merkezi sekmeleri ve e-Müstahsil CSV", app =>
         {
@@ -451,8 +451,8 @@ public static class RpTestler
 
             // Kantar ekranı kuyruğu ve fiyat simülatörü gerçek veriyle doğrulanır.
             var kuyruk = KantarSayfasi.Kuyruk(app);
-            // The same inputs as test 1, but given as screen query strings in invariant format
-            // ("14.5"), run on the demo product.
+            // The same inputs as the scale test, but given as screen query strings in invariant
+            // format ("14.5"), run on the demo product.
             var simulasyon = Rp.KabulHesapla(app, KantarSayfasi.SimulasyonGirdisi(app,
                 new SayfaBaglami(new Dictionary<string, string>
                 {
