@@ -64,7 +64,7 @@ public static class RpDemo
         // Tekrarlanabilir rastgele veri
         Tohum(32);
 
-        // ─────────────────────────────────────── 1) Kurulum / operatörler ────────────
+        // ─────────────────────────────────────── Kurulum / operatörler ────────────
         app.AyarYaz("firma_adi", "Toroslu Değirmencilik Un ve Bulgur San. Tic. A.Ş.");
         app.KullaniciOlustur("Hasan Kocabaş", "alim@demo.local", "Demo1234", "alim");
         app.KullaniciOlustur("Mehmet Yörük", "kantar@demo.local", "Demo1234", "kantar");
@@ -72,7 +72,7 @@ public static class RpDemo
         app.KullaniciOlustur("Ramazan Kaya", "uretim@demo.local", "Demo1234", "uretim");
         app.KullaniciOlustur("Zeynep Karaca", "muhasebe@demo.local", "Demo1234", "muhasebe");
 
-        // ─────────────────────────────────────── 2) Ürünler ───────────────────────────
+        // ─────────────────────────────────────── Ürünler ───────────────────────────
         var u = new Dictionary<string, long>();
         foreach (var (k, ad, grup, cins) in new[]
         {
@@ -82,7 +82,7 @@ public static class RpDemo
         })
             u[k] = app.Kaydet("urun", new Kayit { ["kod"] = "BGD-" + k.ToUpperInvariant(), ["ad"] = ad, ["grup"] = grup, ["hububat_cinsi"] = cins, ["aktif"] = 1 }, opsiyon: O);
 
-        foreach (var (k, kod, ad, grup, kg, alis, bayi, an) in new (string, string, string, string, decimal, decimal, decimal, (decimal?, decimal?, decimal?, decimal?, int, Kayit))[]
+        foreach (var (k, kod, ad, grup, kg, liste, bayi, an) in new (string, string, string, string, decimal, decimal, decimal, (decimal?, decimal?, decimal?, decimal?, int, Kayit))[]
         {
             ("un550", "UN550-50", "Tip 550 ekmeklik un 50 kg", "un", 50, 19800, 19200, (76, 0.50m, 0.60m, 14.5m, 180, new Kayit { ["hedef_protein_min"] = 12.2m, ["hedef_gluten_min"] = 27, ["hedef_sedim_min"] = 30, ["hedef_hl_min"] = 76, ["hedef_fn_min"] = 250, ["hedef_fn_max"] = 400, ["hedef_sune_max"] = 2 })),
             ("un650", "UN650-50", "Tip 650 böreklik un 50 kg", "un", 50, 19000, 18400, (77.5m, 0.61m, 0.70m, 14.5m, 180, new Kayit { ["hedef_protein_min"] = 11.0m, ["hedef_gluten_min"] = 24, ["hedef_sedim_min"] = 24, ["hedef_hl_min"] = 75, ["hedef_fn_min"] = 230, ["hedef_fn_max"] = 400, ["hedef_sune_max"] = 2.5m })),
@@ -102,7 +102,7 @@ public static class RpDemo
                 ["bos_ambalaj_dara_kg"] = kg >= 40 ? 0.15m : 0.09m,
                 ["ambalaj_birim_maliyet"] = grup == "yan_urun" ? 12 : kg >= 50 ? 18 : 11,
                 ["raf_omru_gun"] = an.Item5,
-                ["liste_fiyat_ton"] = alis,
+                ["liste_fiyat_ton"] = liste,
                 ["bayi_fiyat_ton"] = bayi,
                 ["hedef_randiman"] = an.Item1,
                 ["kul_min"] = an.Item2,
@@ -113,7 +113,7 @@ public static class RpDemo
                 ["etiket_icerik"] = grup == "yan_urun" ? "Yem hammaddesi. Serin ve kuru yerde saklayınız." : $"İçindekiler: {(grup == "un" ? "buğday unu" : "durum buğdayı")}. Alerjen: GLUTEN içerir. Serin, kuru ve kokusuz ortamda, zeminle temas ettirmeden saklayınız.",
             }), opsiyon: O);
 
-        // ─────────────────────────────────────── 3) Silolar ───────────────────────────
+        // ─────────────────────────────────────── Silolar ───────────────────────────
         var s = new Dictionary<string, long>();
         foreach (var (k, kod, ad, tip, kap, urun, grp, sira) in new (string, string, string, string, int, string?, string, int)[]
         {
@@ -130,12 +130,12 @@ public static class RpDemo
         })
         {
             // Only grain silos get geometry; other store types have none.
-            var hs = tip == "hububat_silosu" ? new Kayit { ["cap_m"] = 12, ["silindir_yukseklik_m"] = 22, ["koni_hacim_m3"] = 160 } : new Kayit();
-            s[k] = app.Kaydet("silo", Birles(hs, new Kayit { ["kod"] = kod, ["ad"] = ad, ["tip"] = tip, ["kapasite_ton"] = kap, ["urun_id"] = urun != null ? u[urun] : null, ["kalite_grubu"] = grp, ["sira"] = sira, ["durum"] = "aktif" }), opsiyon: O);
+            var geometri = tip == "hububat_silosu" ? new Kayit { ["cap_m"] = 12, ["silindir_yukseklik_m"] = 22, ["koni_hacim_m3"] = 160 } : new Kayit();
+            s[k] = app.Kaydet("silo", Birles(geometri, new Kayit { ["kod"] = kod, ["ad"] = ad, ["tip"] = tip, ["kapasite_ton"] = kap, ["urun_id"] = urun != null ? u[urun] : null, ["kalite_grubu"] = grp, ["sira"] = sira, ["durum"] = "aktif" }), opsiyon: O);
         }
 
-        // ─────────────────────────────────────── 3b) Başlangıç stok girdileri (açılış) ───────────────────────────
-        foreach (var (silo, urun, cuval, nem, hl, prot, glu, sedim, fn, sune, maliyet) in new (string, string, int, decimal, decimal, decimal, decimal, int, int, decimal, int)[]
+        // ─────────────────────────────────────── Başlangıç stok girdileri (açılış) ───────────────────────────
+        foreach (var (silo, urun, ton, nem, hl, prot, glu, sedim, fn, sune, maliyet) in new (string, string, int, decimal, decimal, decimal, decimal, int, int, decimal, int)[]
         {
             ("S1","krs",850, 11.8m,79.0m,13.5m,30.5m,38, 340, 0.8m, 15150),
             ("S2","krs",700, 12.0m,78.0m,12.4m,28.0m,32, 310, 1.2m, 14900),
@@ -144,9 +144,9 @@ public static class RpDemo
             ("S5","drm",400, 11.5m,80.5m,13.8m,31.0m,36, 380, 0.6m, 16200),
             ("S6","krs",300, 12.1m,77.0m,12.0m,27.0m,30, 300, 1.4m, 14700),
         })
-            Rp.HareketYaz(app, new Kayit { ["tarih_saat"] = Z(-120, "08:00:00"), ["silo_id"] = s[silo], ["urun_id"] = u[urun], ["tur"] = "acilis", ["miktar_kg"] = cuval * 1000, ["birim_maliyet_ton"] = maliyet, ["nem"] = nem, ["hektolitre"] = hl, ["protein"] = prot, ["yas_gluten"] = glu, ["sedimantasyon"] = sedim, ["dusme_sayisi"] = fn, ["sune"] = sune, ["kaynak_belge"] = "AÇILIŞ", ["aciklama"] = "Geçen sezondan devreden stok" });
+            Rp.HareketYaz(app, new Kayit { ["tarih_saat"] = Z(-120, "08:00:00"), ["silo_id"] = s[silo], ["urun_id"] = u[urun], ["tur"] = "acilis", ["miktar_kg"] = ton * 1000, ["birim_maliyet_ton"] = maliyet, ["nem"] = nem, ["hektolitre"] = hl, ["protein"] = prot, ["yas_gluten"] = glu, ["sedimantasyon"] = sedim, ["dusme_sayisi"] = fn, ["sune"] = sune, ["kaynak_belge"] = "AÇILIŞ", ["aciklama"] = "Geçen sezondan devreden stok" });
 
-        // ─────────────────────────────────────── 4) Skala + fiyat ─────────────────────
+        // ─────────────────────────────────────── Skala + fiyat ─────────────────────
         var skala26 = app.Kaydet("kalite_skala", new Kayit { ["ad"] = "2026 ekmeklik buğday skalası", ["sezon"] = "2026-2027", ["hububat_cinsi"] = "ekmeklik_kirmizi_sert", ["kaynak"] = "tmo_kopya", ["aktif"] = 1, ["aciklama"] = "TMO 2026 fiyat farkı tablosundan uyarlandı; protein primi firma politikası." }, null, Ortak().Concat(new[]
         {
             Bant(1, "hektolitre", null, 72, "ret"),
@@ -158,7 +158,7 @@ public static class RpDemo
             Bant(1, "yas_gluten", 30, null, "prim_tl_ton", 20, 30, 2),
             Bant(1, "dusme_sayisi", null, 200, "kesinti_tl_ton", 250),
         }).ToList(), O);
-        var skala26Spec = app.Kaydet("kalite_skala", new Kayit { ["ad"] = "2026 makarnalık durum skalası", ["sezon"] = "2026-2027", ["hububat_cinsi"] = "makarnalik_durum", ["kaynak"] = "firma", ["aktif"] = 1 }, null, Ortak().Concat(new[]
+        var skala26Durum = app.Kaydet("kalite_skala", new Kayit { ["ad"] = "2026 makarnalık durum skalası", ["sezon"] = "2026-2027", ["hububat_cinsi"] = "makarnalik_durum", ["kaynak"] = "firma", ["aktif"] = 1 }, null, Ortak().Concat(new[]
         {
             Bant(1, "hektolitre", null, 74, "ret"),
             Bant(2, "hektolitre", 74, 80, "kesinti_tl_ton", 50, 80, 1, "tavan"),
@@ -166,18 +166,18 @@ public static class RpDemo
             Bant(2, "protein", 13, 16, "prim_tl_ton", 60, 13, 0.5m),
         }).ToList(), O);
 
-        // ─────────────────────────────────────── 5) Fiyat geçmişi ─────────────────────
+        // ─────────────────────────────────────── Fiyat geçmişi ─────────────────────
         Fiyat("krs", "tumu", -100, 15400, skala: skala26, durum: "kapandi", bitGun: -40);
         Fiyat("bym", "tumu", -100, 14950, skala: skala26, durum: "kapandi", bitGun: -40);
         Fiyat("krs", "tumu", -40, 15750, skala: skala26, durum: "yururlukte");
         Fiyat("krs", "tuccar", -40, 15600, skala: skala26, durum: "yururlukte");
         Fiyat("bym", "tumu", -40, 15250, skala: skala26, durum: "yururlukte");
-        Fiyat("drm", "tumu", -5, 16900, skala: skala26Spec, durum: "yururlukte");
+        Fiyat("drm", "tumu", -5, 16900, skala: skala26Durum, durum: "yururlukte");
         // A draft price starting tomorrow, so it is not yet in force.
         Fiyat("krs", "tumu", 1, 15900, skala: skala26, durum: "taslak"); // yarından geçerli taslak
 
-        // ─────────────────────────────────────── 6) Çiftçiler (9) ────────────────────
-        var cifciler = new List<long>();
+        // ─────────────────────────────────────── Çiftçiler (9) ────────────────────
+        var ciftciler = new List<long>();
         var ciftciListe = new[]
         {
             ("Mehmet Ali Çetinkaya","Karaman","Merkez","Akçaşehir",1,1,1),
@@ -194,14 +194,14 @@ public static class RpDemo
         {
             var (ad, il, ilce, koy, st, bg, bs) = ciftciListe[n];
             var tckn = Tckn(); var tel = Telefon(); var iban = Iban(); var cks = Sayi(1000000, 9999999).ToString(Inv);
-            cifciler.Add(app.Kaydet("cari", new Kayit
+            ciftciler.Add(app.Kaydet("cari", new Kayit
             {
                 ["unvan"] = ad, ["tur"] = "ciftci", ["tckn_vkn"] = tckn, ["telefon"] = tel, ["il"] = il, ["ilce"] = ilce, ["koy_mahalle"] = koy,
                 ["adres"] = $"{koy} Mah. / {ilce} – {il}", ["iban"] = iban, ["cks_no"] = cks, ["stopaj_tabi"] = st, ["bagkur_tabi"] = bg, ["borsa_tabi"] = bs,
                 ["kvkk_onay"] = 1, ["whatsapp_izin"] = n % 3 == 2 ? 0 : 1, ["aktif"] = 1,
             }, opsiyon: O));
         }
-        var traderlar = new[]
+        var tuccarlar = new[]
         {
             Cari("Toros Hububat Tic. Ltd. Şti.", "tuccar", "Karaman", "Merkez"),
             Cari("Ereğli Tahıl Pazarlama A.Ş.", "tuccar", "Konya", "Ereğli"),
@@ -219,20 +219,20 @@ public static class RpDemo
         foreach (var (k, tutar) in new[] { ("mersin", 400000), ("konya", 250000), ("adana", 300000), ("firin", 150000) })
             app.Kaydet("cari_hareket", new Kayit { ["tarih"] = T(-120), ["cari_id"] = musteriler[k], ["tur"] = "devir_borc", ["tutar"] = tutar, ["aciklama"] = "Geçen dönemden devir" }, opsiyon: O);
         // Çiftçilere verilen avanslar
-        app.Kaydet("cari_hareket", new Kayit { ["tarih"] = T(-60), ["cari_id"] = cifciler[0], ["tur"] = "avans", ["tutar"] = 40000, ["odeme_sekli"] = "havale_eft", ["aciklama"] = "Hasat öncesi gübre avansı" }, opsiyon: O);
-        app.Kaydet("cari_hareket", new Kayit { ["tarih"] = T(-50), ["cari_id"] = cifciler[3], ["tur"] = "avans", ["tutar"] = 25000, ["odeme_sekli"] = "nakit", ["aciklama"] = "Mazot avansı" }, opsiyon: O);
+        app.Kaydet("cari_hareket", new Kayit { ["tarih"] = T(-60), ["cari_id"] = ciftciler[0], ["tur"] = "avans", ["tutar"] = 40000, ["odeme_sekli"] = "havale_eft", ["aciklama"] = "Hasat öncesi gübre avansı" }, opsiyon: O);
+        app.Kaydet("cari_hareket", new Kayit { ["tarih"] = T(-50), ["cari_id"] = ciftciler[3], ["tur"] = "avans", ["tutar"] = 25000, ["odeme_sekli"] = "nakit", ["aciklama"] = "Mazot avansı" }, opsiyon: O);
 
         // Kabullerde menşei için cari önbelleği
         var cariBilgi = new Dictionary<long, Kayit>();
 
-        // ─────────────────────────────────────── 7) Kabuller ──────────────────────────
-        // 7a) Geçmiş 30 çiftçi + tüccar kabulü — son üç ay dağınık
-        var saatler = new List<int>();
+        // ─────────────────────────────────────── Kabuller ──────────────────────────
+        // Geçmiş 30 çiftçi + tüccar kabulü — son üç ay dağınık
+        var gunler = new List<int>();
         // Days are drawn before sorting so intakes get ascending dates in creation order.
-        for (int i = 0; i < 30; i++) saatler.Add((int)Sayi(-96, -2));
-        saatler.Sort();
+        for (int i = 0; i < 30; i++) gunler.Add((int)Sayi(-96, -2));
+        gunler.Sort();
         var tuccarKabulIds = new List<long>();
-        for (int i = 0; i < saatler.Count; i++)
+        for (int i = 0; i < gunler.Count; i++)
         {
             var dakika = $"{Sayi(7, 17):00}:{Sayi(0, 59):00}:00";
             var urun = i % 3 == 1 ? "bym" : "krs";
@@ -241,9 +241,9 @@ public static class RpDemo
             // The rules are checked in order: i = 10 is the TMO intake, i = 3, 17 and 24 go to
             // traders, so i = 24 never becomes a deposit intake despite being listed there.
             if (i == 10) { kaynakTur = "tmo"; cari = musteriler["tmo"]; }
-            else if (i % 7 == 3) { kaynakTur = "tuccar"; cari = traderlar[i / 7 % 2]; }
-            else if (i is 5 or 18 or 24) { kaynakTur = "emanet"; cari = cifciler[i == 18 ? 6 : 8]; }
-            else { kaynakTur = "ciftci"; cari = cifciler[i % 8]; }
+            else if (i % 7 == 3) { kaynakTur = "tuccar"; cari = tuccarlar[i / 7 % 2]; }
+            else if (i is 5 or 18 or 24) { kaynakTur = "emanet"; cari = ciftciler[i == 18 ? 6 : 8]; }
+            else { kaynakTur = "ciftci"; cari = ciftciler[i % 8]; }
             // Quality overrides for specific indexes drive scale outcomes: moisture above 17 falls
             // in the reject band, low hectoliter is rejected, a live insect triggers quarantine.
             if (i == 8) ek = new Kayit { ["nem"] = 17.6m };
@@ -251,25 +251,25 @@ public static class RpDemo
             else if (i == 20) ek = new Kayit { ["canli_bocek"] = 1, ["aciklama"] = "Numunede canlı böcek (buğday biti) görüldü; karantina silosuna alındı, fumigasyon planlandı." };
             else if (i == 12) ek = new Kayit { ["sune"] = 3.8m, ["karar"] = "sartli_kabul", ["karar_gerekcesi"] = "Süne yüksek; S-06 karışım silosunda düşük oranda paçala verilecek, 60 TL/ton ek kesinti çiftçiyle mutabık.", ["silo_id"] = s["S6"] };
             else if (i == 16) ek = new Kayit { ["fabrika_araci"] = 1 };
-            var kid = Kabul(saatler[i], dakika, cari, kaynakTur, urun, ek);
+            var kid = Kabul(gunler[i], dakika, cari, kaynakTur, urun, ek);
             if (kaynakTur == "tuccar") tuccarKabulIds.Add(kid);
         }
         // Durum buğdayı kabulleri
         foreach (var (gun, c) in new[] { (-30, 1), (-22, 4), (-16, 5), (-9, 7), (-3, 2), (-2, 0) })
         {
             var dakika = $"{Sayi(8, 16):00}:{Sayi(0, 59):00}:00";
-            Kabul(gun, dakika, cifciler[c], "ciftci", "drm");
+            Kabul(gun, dakika, ciftciler[c], "ciftci", "drm");
         }
         // İlk tüccar kabulüne alış faturası
         if (tuccarKabulIds.Count > 0)
             Rp.Guncelle(app, "kabul", tuccarKabulIds[0], new Kayit { ["alis_fatura_no"] = "THT2026000000" + Sayi(100, 999).ToString(Inv) }, null);
 
-        // 7a2) Kantarda bekleyen araçlar
-        Kabul(0, Saat.Simdi.AddMinutes(-85).ToString("yyyy-MM-dd HH:mm:ss", Inv), cifciler[1], "ciftci", "krs", durum: "kantarda");
-        Kabul(0, Saat.Simdi.AddMinutes(-40).ToString("yyyy-MM-dd HH:mm:ss", Inv), cifciler[5], "ciftci", "bym", Bos(), durum: "kantarda");
-        Kabul(0, Saat.Simdi.AddMinutes(-12).ToString("yyyy-MM-dd HH:mm:ss", Inv), traderlar[0], "tuccar", "krs", Bos(), durum: "kantarda");
+        // Kantarda bekleyen araçlar
+        Kabul(0, Saat.Simdi.AddMinutes(-85).ToString("yyyy-MM-dd HH:mm:ss", Inv), ciftciler[1], "ciftci", "krs", durum: "kantarda");
+        Kabul(0, Saat.Simdi.AddMinutes(-40).ToString("yyyy-MM-dd HH:mm:ss", Inv), ciftciler[5], "ciftci", "bym", Bos(), durum: "kantarda");
+        Kabul(0, Saat.Simdi.AddMinutes(-12).ToString("yyyy-MM-dd HH:mm:ss", Inv), tuccarlar[0], "tuccar", "krs", Bos(), durum: "kantarda");
 
-        // 7b) Paçallar
+        // Paçallar
         var pac1 = Pacal("Ekmeklik 550 – Eylül-1", -28, "un_degirmeni", "un550", 600000, new[] { ("S1", 40m), ("S2", 35m), ("S3", 25m) });
         var pac2 = Pacal("Böreklik 650 – Eylül-2", -20, "un_degirmeni", "un650", 400000, new[] { ("S3", 40m), ("S4", 35m), ("S6", 25m) });
         // Bulgur blends have no temper target; only mill-line blends get a 24-hour temper wait.
@@ -280,7 +280,7 @@ public static class RpDemo
         Pacal("Baklavalık – Ekim-2 (öneri)", 0, "un_degirmeni", "bak", 300000, new[] { ("S1", 70m), ("S5", 30m) }, durum: "taslak");
         Pacal("Ekmeklik 550 – Ekim-3", 0, "un_degirmeni", "un550", 600000, new[] { ("S1", 40m), ("S2", 35m), ("S6", 25m) }, durum: "onaylandi");
 
-        // 7c) Üretim partileri
+        // Üretim partileri
         decimal sayac = 184250.0m;
         var lotlar = new List<Lot>();
         (string, decimal)[] YanUrunler = { ("kpk", 0.62m), ("rzm", 0.25m), ("bnk", 0.13m) };
@@ -302,7 +302,7 @@ public static class RpDemo
         // FIFO kalan stok haritası (sevkiyatlar boyunca düşülür)
         var kalan = lotlar.ToDictionary(l => l.Id, l => l.Kg);
 
-        // ─────────────────────────────────────── 7d) Sevkiyatlar ───
+        // ─────────────────────────────────────── Sevkiyatlar ───
         var urunKart = new Dictionary<string, Kayit>();
         var belgeNo = new Kayit { ["fatura_no"] = "GIB2026000" + Sayi(100000, 999999).ToString(Inv), ["e_irsaliye_no"] = "IRS2026000" + Sayi(100000, 999999).ToString(Inv) };
         BSat(-24, "mersin", new[] { Bs("un550", 600) }, ek: belgeNo);
@@ -320,27 +320,27 @@ public static class RpDemo
         BSat(-1, "adana", new[] { Bs("plv", 600) }, durum: "hazirlaniyor", tartiSapma: 1.2m); // tartı sapması %1.2
         BSat(0, "mersin", new[] { Bs("un550", 600) }, durum: "hazirlaniyor");
 
-        // ─────────────────────────────────────── 7e) Hakediş + Müstahsil Makbuzu ──────────────────────
-        var pendK = app.Listele("kabul", new Kosul { ["kaynak_tur"] = "ciftci", ["durum"] = "tamamlandi", ["karar"] = new[] { "kabul", "sartli_kabul" }, ["odeme_durumu"] = "bekliyor", ["tutar >"] = 0, ["tarih_saat <"] = Z(-20, "00:00:00") }, "tarih_saat ASC");
+        // ─────────────────────────────────────── Hakediş + Müstahsil Makbuzu ──────────────────────
+        var bekleyenKabuller = app.Listele("kabul", new Kosul { ["kaynak_tur"] = "ciftci", ["durum"] = "tamamlandi", ["karar"] = new[] { "kabul", "sartli_kabul" }, ["odeme_durumu"] = "bekliyor", ["tutar >"] = 0, ["tarih_saat <"] = Z(-20, "00:00:00") }, "tarih_saat ASC");
         int hk = 0;
         // One settlement per farmer, at most five; the cascading checks below leave later
         // settlements in progressively earlier states: the first two paid, the third with an
         // e-receipt number, the fourth only approved, the fifth a draft.
-        foreach (var grp in pendK.GroupBy(k => k.Tam("cari_id")))
+        foreach (var grp in bekleyenKabuller.GroupBy(k => k.Tam("cari_id")))
         {
             if (hk >= 5) break;
             // Settlement dates are taken by position, so the array must have at least five
             // entries.
-            var taH = T(new[] { -38, -30, -12, -20, -6 }[hk]);
-            var hId = Rp.HakedisOlustur(app, grp.Key, grp.ToList(), taH);
+            var hakedisTarihi = T(new[] { -38, -30, -12, -20, -6 }[hk]);
+            var hId = Rp.HakedisOlustur(app, grp.Key, grp.ToList(), hakedisTarihi);
             if (hk <= 3) Rp.Guncelle(app, "mustahsil_makbuz", hId, new Kayit { ["durum"] = "onaylandi" }, null);
-            if (hk <= 2) Rp.Guncelle(app, "mustahsil_makbuz", hId, new Kayit { ["e_mustahsil_no"] = "GIB2026" + Sayi(1, 999999).ToString(Inv).PadLeft(9, '0'), ["e_mustahsil_tarihi"] = taH }, null);
+            if (hk <= 2) Rp.Guncelle(app, "mustahsil_makbuz", hId, new Kayit { ["e_mustahsil_no"] = "GIB2026" + Sayi(1, 999999).ToString(Inv).PadLeft(9, '0'), ["e_mustahsil_tarihi"] = hakedisTarihi }, null);
             // Payment is dated ten days after the settlement date.
-            if (hk <= 1) Rp.Guncelle(app, "mustahsil_makbuz", hId, new Kayit { ["durum"] = "odendi", ["odeme_tarihi"] = Tr.TarihEkle(taH, 10, "day") }, null);
+            if (hk <= 1) Rp.Guncelle(app, "mustahsil_makbuz", hId, new Kayit { ["durum"] = "odendi", ["odeme_tarihi"] = Tr.TarihEkle(hakedisTarihi, 10, "day") }, null);
             hk++;
         }
 
-        // ─────────────────────────────────────── 7f) Tahsilatlar ──────────────────────
+        // ─────────────────────────────────────── Tahsilatlar ──────────────────────
         Tahsilat(-20, "mersin", 600000, "havale_eft");
         // Cheque and note due dates are days from today, not from the collection date.
         Tahsilat(-6, "mersin", 400000, "cek", 6, "Çek tahsilatı (Ziraat Bankası Tarsus şb.)");
@@ -349,10 +349,10 @@ public static class RpDemo
         Tahsilat(-4, "firin", 100000, "nakit");
         Tahsilat(-1, "konya", 350000, "cek", 28, "Çek (vadeli)");
         // Tüccar ve TMO ödemeleri
-        app.Kaydet("cari_hareket", new Kayit { ["tarih"] = T(-10), ["cari_id"] = traderlar[0], ["tur"] = "odeme", ["tutar"] = 400000, ["odeme_sekli"] = "havale_eft", ["aciklama"] = "Hububat alış ödemesi" }, opsiyon: O);
+        app.Kaydet("cari_hareket", new Kayit { ["tarih"] = T(-10), ["cari_id"] = tuccarlar[0], ["tur"] = "odeme", ["tutar"] = 400000, ["odeme_sekli"] = "havale_eft", ["aciklama"] = "Hububat alış ödemesi" }, opsiyon: O);
         app.Kaydet("cari_hareket", new Kayit { ["tarih"] = T(-7), ["cari_id"] = musteriler["tmo"], ["tur"] = "odeme", ["tutar"] = 250000, ["odeme_sekli"] = "havale_eft", ["aciklama"] = "TMO buğday alımı ödemesi" }, opsiyon: O);
 
-        // ─────────────────────────────────────── 7g) Tesis takip ──────────────────────
+        // ─────────────────────────────────────── Tesis takip ──────────────────────
         // Kantar muayene: 345 gün önce yapıldı, 1 yıl geçerli => 20 gün sonra vadesi doluyor
         Tt("kantar_muayene", Z(-345, "09:00:00"), 365,
             new Kayit { ["firma"] = "Ölçü Aletleri Muayene Kuruluşu", ["belge_no"] = "KM-2025-1184", ["makine"] = "60 t köprü kantar", ["tutar"] = 4500 });
@@ -387,13 +387,13 @@ public static class RpDemo
             // Traders and the state grain office always come by truck; farmers only with 55%
             // chance, otherwise a lighter vehicle.
             var (dolu, bos) = Agirlik(kaynak == "tuccar" || kaynak == "tmo" || Olasilik(55));
-            var qual = Kaliteler(urun);
+            var kalite = Kaliteler(urun);
             var plaka = Plaka(Sec(new[] { "70", "42", "51" }));
             var sofor = AdSoyad(); var sofTel = Telefon();
             var tartiKaynak = Olasilik(70) ? "kantar" : "elle";
-            // The first non-null record wins in Birles, so the per-intake extras override the
-            // random quality values, which in turn override the defaults below.
-            var k = Birles(ek ?? new Kayit(), qual, new Kayit
+            // The first record that holds a key wins in Birles, so the per-intake extras
+            // override the random quality values, which in turn override the defaults below.
+            var k = Birles(ek ?? new Kayit(), kalite, new Kayit
             {
                 ["tarih_saat"] = saat.Length > 8 ? saat : Z(gun, saat), ["cari_id"] = cariId, ["kaynak_tur"] = kaynak, ["urun_id"] = u[urun],
                 ["plaka"] = plaka, ["sofor_ad"] = sofor, ["sofor_tel"] = sofTel,
@@ -408,7 +408,7 @@ public static class RpDemo
         void Una(long pacalId, int gun, string hat, (string, decimal)[] ana, (string, decimal)[] yanlar, decimal? kul, decimal fireYuzde = 0, string durum = "serbest", decimal girdi = 200000, decimal? kayipYuzde = null)
         {
             var p = app.Bul("pacal", pacalId);
-            var bun = hat == "un_degirmeni";
+            var unHatti = hat == "un_degirmeni";
             var temizlik = Rp.Yuvarla(girdi * Ondalik(0.9m, 1.3m, 2) / 100m, 0);
             // Temper water is prorated from the blend's total to this batch's input; a blend with
             // zero total adds no water instead of dividing by zero.
@@ -416,7 +416,7 @@ public static class RpDemo
             // Cleaning loss is removed before yields are applied, so every yield percentage is
             // measured against cleaned grain.
             var net = girdi - temizlik;
-            var agirlikli = net + tav;   // tav suyuyla ağırlık artar
+            var tavli = net + tav;   // tav suyuyla ağırlık artar
             var cuvallar = new List<Kayit>();
             decimal anaToplam = 0m;
             foreach (var (urunAd, oran) in ana)
@@ -427,33 +427,33 @@ public static class RpDemo
                 // Example: net 197800 kg at 76.4% in 50 kg sacks gives 3022 sacks, 151100 kg.
                 var adet = (long)Math.Floor(net * oran / 100m / amb);
                 anaToplam += adet * amb;
-                cuvallar.Add(new Kayit { ["urun_id"] = anaId, ["cikti_tur"] = "ana_urun", ["cuval_adedi"] = adet, ["ambalaj_kg"] = amb, ["dokme_kg"] = 0, ["silo_id"] = bun ? s["A1"] : s["A2"] });
+                cuvallar.Add(new Kayit { ["urun_id"] = anaId, ["cikti_tur"] = "ana_urun", ["cuval_adedi"] = adet, ["ambalaj_kg"] = amb, ["dokme_kg"] = 0, ["silo_id"] = unHatti ? s["A1"] : s["A2"] });
             }
-            var kayip = kayipYuzde ?? (bun ? Ondalik(0.6m, 1.3m, 2) : Ondalik(11, 14, 1));
+            var kayip = kayipYuzde ?? (unHatti ? Ondalik(0.6m, 1.3m, 2) : Ondalik(11, 14, 1));
             // Mass left after the milling loss, minus the bagged main product, is what the
             // by-product sacks share; clamped at zero so a high loss or yield never yields
             // negative sacks.
-            var kaybolan = Math.Max(agirlikli * (1m - kayip / 100m) - anaToplam, 0);
+            var yanUrunKg = Math.Max(tavli * (1m - kayip / 100m) - anaToplam, 0);
             foreach (var (y, oran) in yanlar)
             {
                 // By-product shares are split into whole 40 kg sacks and floored, so the remainder
                 // is dropped. Example: 50000 kg left with share 0.62 gives 775 sacks of kepek.
-                var a = (long)Math.Floor(kaybolan * oran / 40m);
-                cuvallar.Add(new Kayit { ["urun_id"] = u[y], ["cikti_tur"] = "yan_urun", ["cuval_adedi"] = a, ["ambalaj_kg"] = 40, ["dokme_kg"] = 0, ["silo_id"] = s["A2"] });
+                var adet = (long)Math.Floor(yanUrunKg * oran / 40m);
+                cuvallar.Add(new Kayit { ["urun_id"] = u[y], ["cikti_tur"] = "yan_urun", ["cuval_adedi"] = adet, ["ambalaj_kg"] = 40, ["dokme_kg"] = 0, ["silo_id"] = s["A2"] });
             }
             if (fireYuzde > 0)
                 cuvallar.Add(new Kayit { ["urun_id"] = u["kpk"], ["cikti_tur"] = "fire", ["cuval_adedi"] = 0, ["ambalaj_kg"] = 40, ["dokme_kg"] = Rp.Yuvarla(net * fireYuzde / 100m, 0), ["silo_id"] = null });
             // The electricity meter runs on across batches in call order; each batch starts where
             // the previous ended, so reordering the Una calls shifts every reading.
-            var ilk = sayac; sayac += Rp.Yuvarla(net / 1000m * (bun ? Ondalik(54, 62, 1) : Ondalik(40, 48, 1)), 1);
+            var ilk = sayac; sayac += Rp.Yuvarla(net / 1000m * (unHatti ? Ondalik(54, 62, 1) : Ondalik(40, 48, 1)), 1);
             // Lab results exist only for released batches; the others stay pending.
             var okundu = durum == "serbest";
             var saat = Ondalik(21.5m, 23.5m, 1);
             var durus = Sayi(20, 90);
             var neden = Sec(new[] { "Vals ayarı", "Elek temizliği", "Helezon tıkanması", "Elektrik kesintisi" });
-            var mNem = okundu ? (decimal?)Ondalik(bun ? 13.6m : 10.4m, bun ? 14.3m : 11.6m, 2) : null;
+            var mNem = okundu ? (decimal?)Ondalik(unHatti ? 13.6m : 10.4m, unHatti ? 14.3m : 11.6m, 2) : null;
             // Ash is recorded only for flour mill batches.
-            var mKul = bun && okundu ? kul : null;
+            var mKul = unHatti && okundu ? kul : null;
             var mPro = okundu ? (decimal?)Rp.Yuvarla(p.Ondalik("tahmini_protein") - Ondalik(0.6m, 1.1m, 2), 2) : null;
             var mGlu = okundu ? (decimal?)Rp.Yuvarla(p.Ondalik("tahmini_gluten") - Ondalik(0.5m, 1.5m, 1), 1) : null;
             var mFn = okundu ? (long?)Rp.Yuvarla(p.Ondalik("tahmini_fn") + Sayi(-25, 15), 0) : null;
@@ -461,11 +461,11 @@ public static class RpDemo
             {
                 ["hat"] = hat, ["vardiya"] = "gunluk", ["baslangic"] = Z(gun, "07:00:00"), ["bitis"] = Z(gun + 1, "06:30:00"),
                 ["pacal_id"] = pacalId, ["girdi_kirli_kg"] = girdi, ["temizleme_fire_kg"] = temizlik,
-                ["elektrik_ilk"] = ilk, ["elektrik_son"] = durum == "devam" ? null : (decimal?)sayac,
+                ["elektrik_ilk"] = ilk, ["elektrik_son"] = durum == "devam" ? null : sayac,
                 ["calisma_saat"] = saat, ["durus_dk"] = durus, ["durus_nedeni"] = neden,
                 ["mamul_nem"] = mNem, ["mamul_kul"] = mKul, ["mamul_protein"] = mPro, ["mamul_gluten"] = mGlu, ["mamul_fn"] = mFn,
                 ["analiz_sonuc"] = okundu ? "uygun" : "bekliyor", ["durum"] = durum,
-                ["notlar"] = bun ? "Katkı: askorbik asit 40 g/ton, enzim (fungal amilaz) 10 g/ton" : null,
+                ["notlar"] = unHatti ? "Katkı: askorbik asit 40 g/ton, enzim (fungal amilaz) 10 g/ton" : null,
             }, null, cuvallar, O);
             // Output lines are read back after saving so each lot carries the stored id and
             // kilograms; waste lines are skipped and never become sellable stock.
@@ -485,7 +485,7 @@ public static class RpDemo
         {
             var cr = app.Bul("cari", musteriler[cari]);
             var kal = new List<Kayit>();
-            decimal dara = 0;
+            decimal yukKg = 0;
             foreach (var (urunAd, cuval, fiyat) in satirlar)
             {
                 if (!urunKart.TryGetValue(urunAd, out var ur)) urunKart[urunAd] = ur = app.Bul("urun", u[urunAd]);
@@ -501,7 +501,7 @@ public static class RpDemo
                     kal.Add(new Kayit { ["uretim_kalem_id"] = lot, ["urun_id"] = u[urunAd], ["cuval_adedi"] = cuval, ["ambalaj_kg"] = ur["ambalaj_kg"], ["dokme_kg"] = 0, ["birim_fiyat_ton"] = birim, ["iskonto_yuzde"] = 0 });
                     // Gross load is product weight plus empty packaging tare per sack, e.g. 600
                     // sacks of 50 kg with 0.09 kg tare add 54 kg.
-                    dara += kg + cuval * ur.Ondalik("bos_ambalaj_dara_kg");
+                    yukKg += kg + cuval * ur.Ondalik("bos_ambalaj_dara_kg");
                 }
             }
             // A shipment whose lines all found no stock is not recorded.
@@ -511,7 +511,7 @@ public static class RpDemo
             // Weighings are only written for shipped loads or when a deviation is given; the full
             // weight is rounded to 10 kg after applying the percentage deviation and a random ±40
             // kg.
-            if (durum == "sevk_edildi" || tartiSapma != 0) { t["bos_tarti_kg"] = bos; t["dolu_tarti_kg"] = (long)(Rp.Yuvarla((bos + dara * (1 + tartiSapma / 100m) + Sayi(-4, 4) * 10L) / 10m, 0) * 10m); }
+            if (durum == "sevk_edildi" || tartiSapma != 0) { t["bos_tarti_kg"] = bos; t["dolu_tarti_kg"] = (long)(Rp.Yuvarla((bos + yukKg * (1 + tartiSapma / 100m) + Sayi(-4, 4) * 10L) / 10m, 0) * 10m); }
             var dakika = $"{Sayi(8, 16):00}:30:00";
             var plaka = Plaka(Sec(new[] { "70", "33", "42", "01" }));
             var sofor = AdSoyad(); var tckn = Tckn();
@@ -534,7 +534,7 @@ public static class RpDemo
             ["ciliz_tane"] = Ondalik(1.0m, 4.0m, 1),
             ["canli_bocek"] = 0,
         });
-        static (long w, long d) Agirlik(bool tir)
+        static (long dolu, long bos) Agirlik(bool tir)
         {
             // Weights are drawn in 10 kg steps; a truck is empty 14000–16500 kg and carries
             // 18000–27000 kg.
